@@ -1,0 +1,11 @@
+namespace BwSDKHelper.Process;
+
+/// <summary>
+/// Finds and ends processes left orphaned.
+/// </summary>
+public interface IOrphanProcessCleaner
+{
+    bool HasOrphanedProcesses();
+    
+    void KillOrphanedProcesses();
+}

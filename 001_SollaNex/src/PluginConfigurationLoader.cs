@@ -60,9 +60,9 @@ namespace SollaNex
 				var candidate = SerializationHelper.DeserializeFromString<BwLiveConfig>(role.SpecificConfiguration);
 
 				// Incomplete connection settings keep the previous Config and recorded XML.
-				if (!candidate.IsConnectionConfigured())
+				if (candidate.GetValidationError() != null)
 				{
-					Log.Debug($"Configuration present but incomplete: {candidate.GetValidationErrorText()}");
+					Log.Debug($"Configuration present but incomplete: {candidate.GetValidationError()}");
 					return false;
 				}
 
@@ -148,7 +148,7 @@ namespace SollaNex
 			// itself.
 			if (!this.Config.IsFullyConfigured())
 			{
-				Log.Debug($"PluginConfigurationLoader: configuration incomplete after change: {this.Config.GetValidationErrorText()}");
+				Log.Debug($"PluginConfigurationLoader: configuration incomplete after change: {this.Config.GetValidationError()}");
 			}
 
 			Log.Debug($"Configuration changed " +

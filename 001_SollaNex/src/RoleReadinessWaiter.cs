@@ -14,7 +14,7 @@ using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
 using Telvonex.LoggerRegistryConfig;
-using SDKHelper;
+using BwSDKHelper;
 
 namespace SollaNex
 {

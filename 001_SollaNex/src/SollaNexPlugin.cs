@@ -99,7 +99,7 @@ namespace SollaNex
 			{
 				Tracker.Init("BWL", true);
 				Log.Init(new BwLiveLogger(false));
-				SDKHelper.AssemblyResolver.Register(typeof (SollaNexPlugin).Assembly);
+				BwSDKHelper.AssemblyResolver.Register();
 
 				this.pluginVersion = Assembly.GetExecutingAssembly().GetName().Version;
 				Log.Debug(string.Format("Load BwLive plugin version: {0}", pluginVersion));

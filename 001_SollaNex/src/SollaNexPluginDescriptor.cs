@@ -23,7 +23,7 @@ namespace SollaNex
 		public override string Name => Resources.PluginNameText;
 
 		/// <inheritdoc />
-		public override Guid PluginGuid => BwGlobals.BwLivePluginGuid;
+		public override Guid PluginGuid => Globals.BwLivePluginGuid;
 
 		/// <inheritdoc />
 		public override bool IsSingleInstance => true;

@@ -192,8 +192,14 @@ namespace Telvonex.BodyWornLive
         /// </summary>
         /// <param name="debugOutput">Stream to write connector debug output to.</param>
         /// <exception cref="LiveStreamingException">Error received from connector process.</exception>
-        public async IAsyncEnumerable<LiveEvent> GetEventsAsync(Stream debugOutput = default, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        public IAsyncEnumerable<LiveEvent> GetEventsAsync(Stream debugOutput = default, CancellationToken cancellationToken = default)
         {
+            return GetEventsWithOptionsAsync(new EventsOptions { DebugOutput = debugOutput }, cancellationToken);
+        }
+
+        public async IAsyncEnumerable<LiveEvent> GetEventsWithOptionsAsync(EventsOptions options, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            var debugOutput = options?.DebugOutput;
             var connectorExecution = CreateConnectorExecution(cancellationToken);
             Task debugOutputTask = null;
             int exitCode;
@@ -210,6 +216,7 @@ namespace Telvonex.BodyWornLive
                     // The first line must be an EventsConnection acknowledgement. Any other first
                     // line, or a reported error, throws before any event is yielded.
                     await WaitForEventsConnectionAsync(connectorStdOutReader, cancellationToken).ConfigureAwait(false);
+                    options?.OnEventsConnected?.Invoke();
                     while (!cancellationToken.IsCancellationRequested)
                     {
                         var line = await ReadLineAsync(connectorStdOutReader, cancellationToken).ConfigureAwait(false);
@@ -220,6 +227,14 @@ namespace Telvonex.BodyWornLive
                         LiveEvent liveEvent = default;
                         try
                         {
+                            // The connector reports a lost connection and its re-establishment
+                            // between events.
+                            var kind = JsonSerializer.Deserialize<JsonElement>(line).TryGetProperty("kind", out var k) ? k.ToString() : null;
+                            if (kind == "EventsReconnecting" || kind == "EventsConnection")
+                            {
+                                (kind == "EventsConnection" ? options?.OnEventsConnected : options?.OnEventsReconnecting)?.Invoke();
+                                continue;
+                            }
                             // ParseEvent returns the raw JsonElement for unknown kinds or a
                             // missing last_updated, so the `as` cast yields null and such lines
                             // throw.
@@ -613,6 +628,34 @@ namespace Telvonex.BodyWornLive
             }
         }
 
+        public async Task ProbeConnectionAsync(EventsOptions options, Stream debugOutput = default, CancellationToken cancellationToken = default)
+        {
+            var connectorExecution = CreateConnectorExecution(cancellationToken);
+            var debugOutputTask = GetDebugOutputTaskOrNull(debugOutput, connectorExecution);
+            SendCommand(connectorExecution.StdInWriter, new Dictionary<string, object>
+            {
+                ["command"] = "SelfHostedProbe",
+                ["config"] = _config,
+            });
+            try
+            {
+                using (var reader = new StreamReader(connectorExecution.StdOut))
+                {
+                    // The probe succeeds once the server acknowledges the connection.
+                    await WaitForEventsConnectionAsync(reader, cancellationToken).ConfigureAwait(false);
+                    options?.OnEventsConnected?.Invoke();
+                }
+            }
+            finally
+            {
+                await connectorExecution.Completion.ConfigureAwait(false);
+                if (debugOutputTask is not null)
+                {
+                    await debugOutputTask.ConfigureAwait(false);
+                }
+            }
+        }
+
         private ConnectorExecution CreateConnectorExecution(CancellationToken cancellationToken)
         {
             var connectorProcess = new Process
@@ -729,7 +772,17 @@ namespace Telvonex.BodyWornLive
             }
             if (connection.TryGetProperty("data", out var data) && data.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String)
             {
-                throw new LiveStreamingException($"Connection error: {error.GetString()}");
+                var message = $"Connection error: {error.GetString()}";
+                switch (data.TryGetProperty("error_kind", out var errorKind) ? errorKind.ToString() : null)
+                {
+                    case "address": throw new AddressException(message);
+                    case "tls": throw new TlsException(message);
+                    case "authentication": throw new AuthenticationException(message);
+                    case "untrusted_certificate":
+                        throw new UntrustedCertificateException(message, data.TryGetProperty("certificates_pem", out var pems)
+                            ? pems.EnumerateArray().Select(p => p.GetString()).ToArray() : Array.Empty<string>());
+                }
+                throw new LiveStreamingException(message);
             }
         }
 

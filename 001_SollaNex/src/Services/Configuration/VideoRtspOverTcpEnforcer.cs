@@ -199,7 +199,7 @@ namespace SollaNex.Services.Configuration
             // Re-resolves the entity on every call so the read reflects the latest refresh. A
             // missing entity, or one that is not a VideoStream, reads as not TCP.
             return engine.GetEntity(videoStreamGuid) is VideoStream stream &&
-                   stream.PreferredConnectionType == StreamConnectionType.RtspOverTcp;
+                   stream.PreferredConnectionType == StreamConnectionType.RtspStreamOverTcp;
         }
     }
 }

@@ -11,7 +11,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Telvonex.LoggerRegistryConfig;
-using SollaNex.Plugin;
 using SollaNex.Services.Configuration.Streams;
 using SollaNex.Services.Models;
 using Genetec.Sdk;

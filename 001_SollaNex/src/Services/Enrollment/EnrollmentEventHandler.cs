@@ -28,7 +28,7 @@ namespace SollaNex.Services.Enrollment
 		/// <summary>
 		/// Kept so that Dispose unsubscribes from the same manager instance it subscribed to.
 		/// </summary>
-		private VideoUnitManager videoUnitManager;
+		private Genetec.Sdk.Workflows.VideoUnitManager videoUnitManager;
 
 		public EnrollmentEventHandler(IEngine engine, IVideoUnitConfigurator configurator, IAreaManager areaManager)
 		{

@@ -227,8 +227,8 @@ namespace SollaNex.Services.Enrollment
             // This check runs before any request is built. If the plugin is not running, the
             // method logs an error and returns, and the caller receives no exception and no
             // indication that nothing was added.
-            if (!RoleHelper.IsPluginRunningOnArchiverServer(
-                    engine, bwLiveConfig.Archiver, BwGlobals.BwRtspServerPluginGuid))
+            if (!RoleHelper.IsRtspServerRunningOnArchiver(
+                    engine, bwLiveConfig.Archiver))
             {
                 Log.Error(
                     $"[{displayName}] Cannot add unit enrollmentKey '{enrollmentKey}': RTSP server plugin on archiver " +

@@ -7,5 +7,5 @@ public interface IOrphanProcessCleaner
 {
     bool HasOrphanedProcesses();
     
-    void KillOrphanedProcesses();
+    int KillOrphanedProcesses();
 }

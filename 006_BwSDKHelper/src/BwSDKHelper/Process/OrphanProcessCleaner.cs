@@ -56,12 +56,9 @@ namespace BwSDKHelper.Process
         /// Detects and kills any orphaned processes matching the configured
         /// executable paths.
         /// </summary>
-        public void KillOrphanedProcesses()
+        public int KillOrphanedProcesses()
         {
-            foreach (string path in expectedExePaths)
-            {
-                KillOrphanedProcess(path);
-            }
+            return expectedExePaths.Sum(KillOrphanedProcess);
         }
 
         /// <summary>
@@ -127,8 +124,9 @@ namespace BwSDKHelper.Process
             return false;
         }
 
-        private void KillOrphanedProcess(string exePath)
+        private int KillOrphanedProcess(string exePath)
         {
+            int killed = 0;
             try
             {
                 string processName = Path.GetFileNameWithoutExtension(exePath);
@@ -136,7 +134,7 @@ namespace BwSDKHelper.Process
                 System.Diagnostics.Process[] candidates =
                     System.Diagnostics.Process.GetProcessesByName(processName);
 
-                if (candidates.Length == 0) return;
+                if (candidates.Length == 0) return 0;
 
                 Log.Debug($"Found {candidates.Length} process(es) named '{processName}' " +
                     $"- checking for orphans from '{exePath}'");
@@ -168,6 +166,7 @@ namespace BwSDKHelper.Process
                         // The result of WaitForExit is ignored, so a process still alive after
                         // 5000 ms is not reported.
                         candidate.WaitForExit(KillTimeoutMs);
+                        killed++;
                     }
                     catch (Exception ex)
                     {
@@ -186,6 +185,8 @@ namespace BwSDKHelper.Process
             {
                 Log.Debug($"KillOrphanedProcesses failed for '{exePath}': {ex.Message} stack trace {ex.StackTrace}");
             }
+
+            return killed;
         }
     }
 }

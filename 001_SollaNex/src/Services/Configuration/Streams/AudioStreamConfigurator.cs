@@ -9,7 +9,6 @@
 using System;
 using System.Reflection;
 using Telvonex.LoggerRegistryConfig;
-using SollaNex.Plugin;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 
@@ -98,7 +97,7 @@ namespace SollaNex.Services.Configuration.Streams
                 // Boxed as the public StreamConnectionType. If the reflected property has an
                 // incompatible type, SetValue throws ArgumentException and the catch below records
                 // it.
-                object rtspOverTcp = StreamConnectionType.RtspOverTcp;
+                object rtspOverTcp = StreamConnectionType.RtspStreamOverTcp;
                 configuredConnectionProperty.SetValue(boStream, rtspOverTcp);
                 // The description is changed only after the transport write succeeds.
                 MarkStreamDirty(stream);

@@ -229,7 +229,8 @@ namespace Telvonex.BodyWornLive
                         {
                             // The connector reports a lost connection and its re-establishment
                             // between events.
-                            var kind = JsonSerializer.Deserialize<JsonElement>(line).TryGetProperty("kind", out var k) ? k.ToString() : null;
+                            var element = JsonSerializer.Deserialize<JsonElement>(line);
+                            var kind = element.TryGetProperty("kind", out var k) ? k.ToString() : null;
                             if (kind == "EventsReconnecting" || kind == "EventsConnection")
                             {
                                 (kind == "EventsConnection" ? options?.OnEventsConnected : options?.OnEventsReconnecting)?.Invoke();
@@ -238,7 +239,7 @@ namespace Telvonex.BodyWornLive
                             // ParseEvent returns the raw JsonElement for unknown kinds or a
                             // missing last_updated, so the `as` cast yields null and such lines
                             // throw.
-                            liveEvent = ParseEvent(JsonSerializer.Deserialize<JsonElement>(line)) as LiveEvent;
+                            liveEvent = ParseEvent(element) as LiveEvent;
                             if (liveEvent == null)
                             {
                                 throw new LiveStreamingException("Received data is not a valid LiveEvent: " + line);

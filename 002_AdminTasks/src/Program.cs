@@ -1,4 +1,5 @@
 using System;
+using Telvonex.ApplicationTracking;
 using Telvonex.LoggerRegistryConfig;
 
 namespace AdminTasks
@@ -44,6 +45,10 @@ namespace AdminTasks
 							Console.WriteLine("Invalid configuration format. Expected format: <key>|<enable(0/1)>|<logFilePath>");
 						}
 					}
+				}
+				else if (args[0] == "/uuds")
+				{
+					UsageDataSettings.Set(args[1].Trim('\"'), args[2] == "1");
 				}
 				else
 				{

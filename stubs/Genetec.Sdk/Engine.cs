@@ -20,7 +20,7 @@ namespace Genetec.Sdk
 {
 	public enum EntityType { None, Role, Area, VideoUnit, Camera, Stream, CustomEntity, SystemConfiguration }
 
-	public enum RoleType : byte { None = 0, Archiver = 2, MediaRouter = 5, Plugin = 13 }
+	public enum RoleType : byte { None = 0, Archiver = 5, MediaRouter = 6, Plugin = 13 }
 
 	public enum State { Active, Warning, Error }
 
@@ -34,7 +34,7 @@ namespace Genetec.Sdk
 	{
 		Entity GetEntity(Guid guid);
 		T GetEntity<T>(Guid guid) where T : Entity;
-		Guid CreateEntity(string name, EntityType type);
+		Entity CreateEntity(string name, EntityType type);
 		IReportManager ReportManager { get; }
 		IRequestManager RequestManager { get; }
 		VideoUnitManager VideoUnitManager { get; }
@@ -110,7 +110,7 @@ namespace Genetec.Sdk
 
 		public T GetEntity<T>(Guid guid) where T : Entity => GetEntity(guid) as T;
 
-		public Guid CreateEntity(string name, EntityType type)
+		public Entity CreateEntity(string name, EntityType type)
 		{
 			Entity entity = type switch
 			{
@@ -120,7 +120,7 @@ namespace Genetec.Sdk
 				_ => throw new NotSupportedException(type.ToString())
 			};
 			entity.SetName(name);
-			return Add(entity).Guid;
+			return Add(entity);
 		}
 
 		/// <summary>Called by an entity when one of its properties changes.</summary>

@@ -652,7 +652,13 @@ namespace Telvonex.BodyWornLive
                 await connectorExecution.Completion.ConfigureAwait(false);
                 if (debugOutputTask is not null)
                 {
-                    await debugOutputTask.ConfigureAwait(false);
+                    try
+                    {
+                        await debugOutputTask.ConfigureAwait(false);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                    }
                 }
             }
         }

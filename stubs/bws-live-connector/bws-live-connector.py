@@ -29,7 +29,8 @@ def presented_pem(host, port):
 
 
 def connect(config):
-    addr = urlsplit(config.get("addr") or "")
+    given = config.get("addr") or ""
+    addr = urlsplit(given if "://" in given else "https://" + given)  # host:port or a URL
     host, port = addr.hostname, addr.port or 443
     if addr.scheme != "https" or not host:
         fail("address", "Bad address: %s" % config.get("addr"))

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
+	[Collection("connector")]
 	public class SelfHostedTests : IClassFixture<SignalingServerFixture>
 	{
 		private static readonly BodyWornCamera Camera = new BodyWornCamera("sys-1", "BWC-0001", "w-17", "Officer Lee");

@@ -5,6 +5,7 @@
  * prints each plug-in state and each entity change. The role's configuration is kept in the XML
  * file given on the command line: written when the plug-in writes it, and an edit of the file from
  * outside raises the configuration-changed notification a real edit would.
+ * A line "password <new password>" on the input changes the password as the configuration tool does.
  * Usage: PluginHost <config.xml> <signaling-server password> [signaling-server address]
  */
 using System;
@@ -102,6 +103,23 @@ plugin.StateChanged += s => Console.WriteLine($"state{(s.IsError ? " error" : s.
 plugin.Initialize(engine, role.Guid);
 plugin.Load();
 plugin.Start();
+
+// A line "password <new password>" on the input stands for a password change made in the
+// configuration tool: the password goes into RestrictedConfiguration and the role is notified.
+new Thread(() =>
+{
+	string line;
+	while ((line = Console.ReadLine()) != null)
+	{
+		if (line.StartsWith("password ", StringComparison.Ordinal))
+		{
+			BwLiveRestrictedConfiguration.WritePassword(role, new NetworkCredential(string.Empty, line.Substring(9)).SecurePassword);
+			engine.RequestManager.SendRequestAsync<RestrictedConfigurationValueChanged, VoidResponse>(
+				role.Guid, BwLiveRestrictedConfiguration.CreatePasswordChangedNotification());
+			Console.WriteLine("password changed");
+		}
+	}
+}) { IsBackground = true }.Start();
 
 var stop = new ManualResetEventSlim();
 Action<PosixSignalContext> onSignal = context =>

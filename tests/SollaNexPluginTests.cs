@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -7,7 +9,12 @@ using BwSDKHelper.Config;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.Utilities;
+using Genetec.Sdk.Plugin;
 using SollaNex;
+using SollaNex.Properties;
+using SollaNex.Services.Enrollment;
+using SollaNex.Services.Models;
+using Telvonex.LoggerRegistryConfig;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -17,44 +24,166 @@ namespace BackEnd.Tests
 	public class SollaNexPluginTests : IClassFixture<SignalingServerFixture>
 	{
 		private readonly SignalingServerFixture server;
+		private readonly Engine engine = new Engine();
+		private readonly Area area;
+		private readonly Role role;
+		private readonly ConcurrentQueue<PluginStateEntry> states = new ConcurrentQueue<PluginStateEntry>();
 
-		public SollaNexPluginTests(SignalingServerFixture server) => this.server = server;
-
-		[Fact]
-		public void LiveEventEnrollsAUnitOnTheArchiverAndMovesItIntoTheArea()
+		// Joined as stubs/PluginHost joins it: an approved certificate and the right password.
+		public SollaNexPluginTests(SignalingServerFixture server)
 		{
-			// Joined as stubs/PluginHost joins it.
-			var engine = new Engine();
+			this.server = server;
 			var servers = new[] { Guid.NewGuid() }.ToList().AsReadOnly();
 			var archiver = engine.Add(new ArchiverRole { RoleServers = servers });
 			engine.Add(new MediaRouterRole());
 			engine.Add(new Role { SubType = Globals.BwRtspServerPluginGuid, RoleServers = servers });
-			var area = engine.Add(new Area());
+			area = engine.Add(new Area());
 			area.SetName("Body Worn Live");
 			var descriptor = new SollaNexPluginDescriptor();
-			var role = engine.Add(new Role { SubType = descriptor.PluginGuid });
-			var config = SerializationHelper.DeserializeFromString<BwLiveConfig>(descriptor.SpecificDefaultConfig);
-			config.Archiver = archiver.Guid;
-			config.SignalingServerAddress = server.Address;
-			config.SignalingServerUserName = "bridge";
-			config.CertificatePem = server.CertificatePem;
-			role.SpecificConfiguration = SerializationHelper.SerializeToString(config);
-			BwLiveRestrictedConfiguration.WritePassword(role, new NetworkCredential(string.Empty, "secret").SecurePassword);
-
-			using (var plugin = new SollaNexPlugin())
+			role = engine.Add(new Role { SubType = descriptor.PluginGuid });
+			role.SpecificConfiguration = Edit(SerializationHelper.DeserializeFromString<BwLiveConfig>(descriptor.SpecificDefaultConfig), c =>
 			{
-				plugin.Initialize(engine, role.Guid);
-				plugin.Load();
-				plugin.Start();
-				for (int i = 0; i < 200 && area.Members.Count == 0; i++)
-				{
-					Thread.Sleep(100);
-				}
+				c.Archiver = archiver.Guid;
+				c.SignalingServerAddress = server.Address;
+				c.SignalingServerUserName = "bridge";
+				c.CertificatePem = server.CertificatePem;
+			});
+			SetPassword("secret");
+		}
+
+		[Fact]
+		public void LiveEventEnrollsAUnitOnTheArchiverAndMovesItIntoTheArea()
+		{
+			using (Start())
+			{
+				Until(() => area.Members.Count > 0);
 			}
 
 			var unit = engine.Entities.OfType<VideoUnit>().Single();
 			Assert.Equal("Officer Lee_LIVE", unit.Name);
 			Assert.Contains(area.Members, guid => engine.GetEntity(guid) is Camera);
+		}
+
+		[Fact]
+		public void LiveEventForAnExistingUnitRenamesItInsteadOfEnrollingAnother()
+		{
+			var unit = engine.Add(new VideoUnit { Username = "sys-1,w-17,Officer Li" });
+			using (Start())
+			{
+				Until(() => unit.Name == "Officer Lee_LIVE");
+			}
+
+			Assert.Equal("sys-1,w-17,Officer Lee", unit.Username);
+			Assert.Single(engine.Entities.OfType<VideoUnit>());
+		}
+
+		[Fact]
+		public void StreamStopIsTrackedAsASessionDuration()
+		{
+			Environment.SetEnvironmentVariable("TELVONEX_SETTINGS_DIR", Path.Combine(Path.GetTempPath(), "bwtests-" + Guid.NewGuid().ToString("N")));
+			string log = Path.GetTempFileName();
+			using (Start(() => Log.Settings = new LogSettings(log, true)))
+			{
+				Until(() => File.ReadAllText(log).Contains("[Tracking Event] BWLStream Session Ended DurationSeconds="));
+			}
+		}
+
+		[Fact]
+		public void UntrustedCertificateIsStoredAsPendingUntilApproved()
+		{
+			role.SpecificConfiguration = Edit(Config(), c => c.CertificatePem = null);
+			using (Start())
+			{
+				Until(() => States(Resources.CertificateFetchedApproveToContinueText));
+				var pending = Config();
+				Assert.Null(pending.CertificatePem);
+				Assert.Equal(server.CertificatePem.Trim(), pending.PendingCertificatePem.Trim());
+
+				role.SetSpecificConfigurationFromOutside(Edit(pending, c => (c.CertificatePem, c.PendingCertificatePem) = (c.PendingCertificatePem, null)));
+				Until(() => States(Resources.PluginStartedText));
+			}
+		}
+
+		[Fact]
+		public void WrongPasswordIsAnErrorUntilThePasswordIsChanged()
+		{
+			SetPassword("wrong");
+			using (Start())
+			{
+				Until(() => states.Any(s => s.IsError && s.Message.StartsWith("Access denied for user 'bridge'")));
+				Assert.False(States(Resources.NoContactWithSignalingServerText));
+
+				SetPassword("secret");
+				engine.RequestManager.SendRequestAsync<RestrictedConfigurationValueChanged, VoidResponse>(
+					role.Guid, BwLiveRestrictedConfiguration.CreatePasswordChangedNotification()).Wait();
+				role.SetSpecificConfigurationFromOutside(Edit(Config(), c => c.PasswordVersion++));
+				Until(() => States(Resources.PluginStartedText));
+			}
+		}
+
+		[Fact]
+		public void NoServerIsRetriedAndTheRetryTakesTheNewAddress()
+		{
+			role.SpecificConfiguration = Edit(Config(), c => c.SignalingServerAddress = "https://127.0.0.1:1");
+			using (Start())
+			{
+				Until(() => States(Resources.NoContactWithSignalingServerText));
+				role.SetSpecificConfigurationFromOutside(Edit(Config(), c => c.SignalingServerAddress = server.Address));
+				Until(() => States(Resources.PluginStartedText));
+			}
+
+			Assert.DoesNotContain(states, s => s.IsError);
+		}
+
+		[Fact]
+		public void UnitPortAndNamesFollowTheEnrollmentKey()
+		{
+			// The wearer name is not part of the key, so a renamed wearer keeps the unit's port.
+			var user = new UnitUser("sys-1", "w-17", "Doe, Ann");
+			Assert.Equal("sys-1,w-17,Doe, Ann,toBeConfigured", user.UserNamePending);
+			var parsed = UnitUser.Parse("sys-1,w-17,Doe, Ann,TOBECONFIGURED");
+			Assert.Equal(("sys-1,w-17", "Doe, Ann"), (parsed.EnrollmentKey, parsed.WearerName));
+			Assert.Null(UnitUser.Parse("admin"));
+
+			int port = EnrollmentRequestBuilder.GenerateUniquePort(user.EnrollmentKey);
+			Assert.InRange(port, 1024, 65534);
+			Assert.Equal(port, EnrollmentRequestBuilder.GenerateUniquePort(parsed.EnrollmentKey));
+			Assert.NotEqual(port, EnrollmentRequestBuilder.GenerateUniquePort("sys-1,w-18"));
+			Assert.Equal("rtsp://127.0.0.1:8554/sys%201/w%2F17", new EnrollmentRequestBuilder(engine).BuildStreamUri("sys 1", "w/17"));
+		}
+
+		private SollaNexPlugin Start(Action afterLoad = null)
+		{
+			var plugin = new SollaNexPlugin();
+			plugin.StateChanged += states.Enqueue;
+			plugin.Initialize(engine, role.Guid);
+			plugin.Load();
+			afterLoad?.Invoke();
+			plugin.Start();
+			return plugin;
+		}
+
+		private bool States(string message) => states.Any(s => s.Message == message);
+
+		private BwLiveConfig Config() => SerializationHelper.DeserializeFromString<BwLiveConfig>(role.SpecificConfiguration);
+
+		private void SetPassword(string password) =>
+			BwLiveRestrictedConfiguration.WritePassword(role, new NetworkCredential(string.Empty, password).SecurePassword);
+
+		private static string Edit(BwLiveConfig config, Action<BwLiveConfig> edit)
+		{
+			edit(config);
+			return SerializationHelper.SerializeToString(config);
+		}
+
+		private static void Until(Func<bool> condition)
+		{
+			for (int i = 0; i < 200 && !condition(); i++)
+			{
+				Thread.Sleep(100);
+			}
+
+			Assert.True(condition());
 		}
 	}
 }

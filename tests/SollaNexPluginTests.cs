@@ -136,6 +136,28 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void ConnectorLeftBesideThePluginIsKilledAtStart()
+		{
+			// A native program in the connector's file, under the process name the Windows connector has.
+			string connector = Path.Combine(AppContext.BaseDirectory, "bws-live-connector.exe");
+			File.Copy("/bin/sleep", connector, true);
+			using var orphan = System.Diagnostics.Process.Start("bash", new[] { "-c", $"exec -a bws-live-connector '{connector}' 60" });
+			Until(() => File.ReadAllText($"/proc/{orphan.Id}/cmdline").StartsWith("bws-live-connector"));
+			try
+			{
+				using (Start())
+				{
+					Until(() => orphan.HasExited);
+				}
+			}
+			finally
+			{
+				// Else the connector tests would start this file in place of the connector stand-in.
+				File.Delete(connector);
+			}
+		}
+
+		[Fact]
 		public void UnitPortAndNamesFollowTheEnrollmentKey()
 		{
 			// The wearer name is not part of the key, so a renamed wearer keeps the unit's port.

@@ -6,6 +6,8 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
+	// Not run beside the plug-in tests: both set the process-wide Log and settings folder.
+	[Collection("connector")]
 	public class AdminTasksTests
 	{
 		public AdminTasksTests()

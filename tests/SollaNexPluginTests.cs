@@ -33,6 +33,7 @@ namespace BackEnd.Tests
 		public SollaNexPluginTests(SignalingServerFixture server)
 		{
 			this.server = server;
+			Environment.SetEnvironmentVariable("TELVONEX_SETTINGS_DIR", Path.Combine(Path.GetTempPath(), "bwtests-" + Guid.NewGuid().ToString("N")));
 			var servers = new[] { Guid.NewGuid() }.ToList().AsReadOnly();
 			var archiver = engine.Add(new ArchiverRole { RoleServers = servers });
 			engine.Add(new MediaRouterRole());
@@ -80,7 +81,6 @@ namespace BackEnd.Tests
 		[Fact]
 		public void StreamStopIsTrackedAsASessionDuration()
 		{
-			Environment.SetEnvironmentVariable("TELVONEX_SETTINGS_DIR", Path.Combine(Path.GetTempPath(), "bwtests-" + Guid.NewGuid().ToString("N")));
 			string log = Path.GetTempFileName();
 			using (Start(() => Log.Settings = new LogSettings(log, true)))
 			{
@@ -108,7 +108,8 @@ namespace BackEnd.Tests
 		public void WrongPasswordIsAnErrorUntilThePasswordIsChanged()
 		{
 			SetPassword("wrong");
-			using (Start())
+			string log = Path.GetTempFileName();
+			using (Start(() => Log.Settings = new LogSettings(log, true)))
 			{
 				Until(() => states.Any(s => s.IsError && s.Message.StartsWith("Access denied for user 'bridge'")));
 				Assert.False(States(Resources.NoContactWithSignalingServerText));
@@ -116,6 +117,7 @@ namespace BackEnd.Tests
 				SetPassword("secret");
 				engine.RequestManager.SendRequestAsync<RestrictedConfigurationValueChanged, VoidResponse>(
 					role.Guid, BwLiveRestrictedConfiguration.CreatePasswordChangedNotification()).Wait();
+				Until(() => File.ReadAllText(log).Contains("Signaling server password updated via RestrictedConfiguration."));
 				role.SetSpecificConfigurationFromOutside(Edit(Config(), c => c.PasswordVersion++));
 				Until(() => States(Resources.PluginStartedText));
 			}

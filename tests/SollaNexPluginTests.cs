@@ -143,10 +143,10 @@ namespace BackEnd.Tests
 			// A native program in the connector's file, under the process name the Windows connector has.
 			string connector = Path.Combine(AppContext.BaseDirectory, "bws-live-connector.exe");
 			File.Copy("/bin/sleep", connector, true);
-			using var orphan = System.Diagnostics.Process.Start("bash", new[] { "-c", $"exec -a bws-live-connector '{connector}' 60" });
-			Until(() => File.ReadAllText($"/proc/{orphan.Id}/cmdline").StartsWith("bws-live-connector"));
 			try
 			{
+				using var orphan = System.Diagnostics.Process.Start("bash", new[] { "-c", $"exec -a bws-live-connector '{connector}' 60" });
+				Until(() => File.ReadAllText($"/proc/{orphan.Id}/cmdline").StartsWith("bws-live-connector"));
 				using (Start())
 				{
 					Until(() => orphan.HasExited);

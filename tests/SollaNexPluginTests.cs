@@ -105,6 +105,19 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void AddressChangeWithoutACertificateFetchesTheNewServersCertificate()
+		{
+			using (Start())
+			{
+				Until(() => States(Resources.PluginStartedText));
+				role.SetSpecificConfigurationFromOutside(Edit(Config(), c =>
+					(c.SignalingServerAddress, c.CertificatePem) = (server.Address.Replace("127.0.0.1", "localhost"), null)));
+				Until(() => States(Resources.CertificateFetchedApproveToContinueText));
+				Assert.Equal(server.CertificatePem.Trim(), Config().PendingCertificatePem.Trim());
+			}
+		}
+
+		[Fact]
 		public void WrongPasswordIsAnErrorUntilThePasswordIsChanged()
 		{
 			SetPassword("wrong");

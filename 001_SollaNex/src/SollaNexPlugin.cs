@@ -5,8 +5,8 @@
  * starts a background loop. That loop waits for a configuration, then on each pass reloads it and
  * probes the signaling server certificate. Once the certificate is verified, it waits for the
  * Archiver and Media Router and creates a BwEventHandler. After each pass it blocks on
- * probeRetrySignal, which EngineOnEntitiesInvalidated releases when a complete external change
- * arrives. Dispose cancels the loop and stops the handler.
+ * probeRetrySignal, which EngineOnEntitiesInvalidated releases when an external change arrives
+ * that is complete or needs the certificate fetched. Dispose cancels the loop and stops the handler.
  */
 using System;
 using System.Reflection;
@@ -241,6 +241,9 @@ namespace SollaNex
 					// loop idles at the semaphore until a configuration change releases it.
 					while (!ct.IsCancellationRequested)
 					{
+						// A wake-up released before this pass, such as the change that completed
+						// the configuration, is taken here: the pass reads that change itself.
+						this.probeRetrySignal.Wait(0);
 						this.configurationLoader.TryLoad();
 						await this.EnsureCertificateAndStartAsync(ct);
 						// Throws OperationCanceledException on cancellation, which ends the loop
@@ -409,9 +412,9 @@ namespace SollaNex
 				                $"Archiver={config.Archiver}, " +
 				                $"SignalingServer={config.SignalingServerAddress}");
 
-				// Incomplete configurations do not wake the loop, so no probe runs until a
-				// complete one arrives.
-				if (!config.IsFullyConfigured())
+				// A configuration wakes the loop when it is complete or has all it needs to fetch
+				// the certificate; any other incomplete one waits for a further change.
+				if (!config.IsFullyConfigured() && !config.NeedsCertificateFetch())
 				{
 					Log.Debug("Configuration incomplete - not signalling worker.");
 					this.ReportWaitingState(Resources.WaitingForConfigurationText, true);

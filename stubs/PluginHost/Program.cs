@@ -37,9 +37,6 @@ engine.Add(new Role { SubType = Globals.BwRtspServerPluginGuid, RoleServers = se
 engine.Add(new Area()).SetName("Body Worn Live");
 
 var descriptor = new SollaNexPluginDescriptor();
-var role = engine.Add(new Role { SubType = descriptor.PluginGuid });
-role.SetName(descriptor.Name);
-
 var config = SerializationHelper.DeserializeFromString<BwLiveConfig>(
 	File.Exists(configFile) ? File.ReadAllText(configFile) : descriptor.SpecificDefaultConfig);
 config.Archiver = archiver.Guid;
@@ -50,7 +47,9 @@ if (args.Length > 2)
 
 string written = SerializationHelper.SerializeToString(config);
 File.WriteAllText(configFile, written);
-role.SpecificConfiguration = written;
+// The role has its stored configuration before it joins the engine, so no change is raised for it.
+var role = engine.Add(new Role { SubType = descriptor.PluginGuid, SpecificConfiguration = written });
+role.SetName(descriptor.Name);
 BwLiveRestrictedConfiguration.WritePassword(role, new NetworkCredential(string.Empty, args[1]).SecurePassword);
 
 var gate = new object();

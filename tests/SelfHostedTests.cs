@@ -86,7 +86,7 @@ namespace BackEnd.Tests
 		public async Task ActivateSucceedsForAKnownDeviceOnly()
 		{
 			await Pinned().ActivateStreamingAsync(Camera);
-			await Assert.ThrowsAsync<LiveStreamingException>(() => Pinned().ActivateStreamingAsync(new BodyWornCamera("sys-1", "", "", "")));
+			await Assert.ThrowsAsync<LiveStreamingException>(() => Pinned().ActivateStreamingAsync(new BodyWornCamera("nowhere-0", "NOT-IN-EVENTS-FILE", "", "")));
 		}
 
 		[Fact]

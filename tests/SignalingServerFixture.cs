@@ -10,7 +10,12 @@ namespace BackEnd.Tests
 	{
 		private readonly Process process;
 
-		public SignalingServerFixture()
+		public SignalingServerFixture() : this(0)
+		{
+		}
+
+		/// <summary>A server that pauses <paramref name="interval"/> seconds between event lines.</summary>
+		internal SignalingServerFixture(int interval)
 		{
 			string root = AppContext.BaseDirectory;
 			while (!File.Exists(Path.Combine(root, "BackEnd.sln")))
@@ -21,7 +26,7 @@ namespace BackEnd.Tests
 			EventsFile = Path.Combine(folder, "events.jsonl");
 			process = Process.Start(new ProcessStartInfo("python3")
 			{
-				ArgumentList = { Path.Combine(folder, "bws-signaling-server.py"), "--port", "0", "--user", "bridge", "--password", "secret", "--events", EventsFile, "--media", EventsFile },
+				ArgumentList = { Path.Combine(folder, "bws-signaling-server.py"), "--port", "0", "--user", "bridge", "--password", "secret", "--events", EventsFile, "--media", EventsFile, "--interval", interval.ToString() },
 				RedirectStandardOutput = true,
 			});
 			Match listening = Regex.Match(process.StandardOutput.ReadLine() ?? "", @"listening on (\S+), certificate (\S+)");

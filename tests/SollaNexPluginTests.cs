@@ -81,11 +81,16 @@ namespace BackEnd.Tests
 		[Fact]
 		public void StreamStopIsTrackedAsASessionDuration()
 		{
+			// The stream starts on the second event line and stops on the fourth, one second apart each.
+			using var paced = new SignalingServerFixture(1);
+			role.SpecificConfiguration = Edit(Config(), c => (c.SignalingServerAddress, c.CertificatePem) = (paced.Address, paced.CertificatePem));
 			string log = Path.GetTempFileName();
 			using (Start(() => Log.Settings = new LogSettings(log, true)))
 			{
 				Until(() => File.ReadAllText(log).Contains("[Tracking Event] BWLStream Session Ended DurationSeconds="));
 			}
+
+			Assert.Matches("Session Ended DurationSeconds=[1-9]", File.ReadAllText(log));
 		}
 
 		[Fact]

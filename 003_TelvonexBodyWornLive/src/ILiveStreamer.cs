@@ -22,41 +22,4 @@ namespace Telvonex.BodyWornLive
 
         Task ActivateStreamingAsync(Device device, Stream debugOutput = default, CancellationToken cancellationToken = default);
     }
-
-    /// <summary>
-    /// The sources announced by the frames header and the frames that follow it.
-    /// </summary>
-    public interface IFrames
-    {
-        IReadOnlyList<Source> Sources { get; }
-
-        IAsyncEnumerable<Frame> Frames { get; }
-    }
-
-    /// <summary>
-    /// Settings of an events connection: where the connector's diagnostics go and what is called
-    /// when the connection is (re)established or lost.
-    /// </summary>
-    public class EventsOptions
-    {
-        public Stream DebugOutput { get; set; }
-
-        public System.Action OnEventsConnected { get; set; }
-
-        public System.Action OnEventsReconnecting { get; set; }
-    }
-
-    /// <summary>Media kind of a frame or source, as its key byte on the wire.</summary>
-    public enum MediaKey : byte
-    {
-        Video = 0,
-        Audio = 1,
-    }
-
-    public enum AudioCodec
-    {
-        None,
-        Opus,
-        Aac,
-    }
 }

@@ -191,12 +191,26 @@ namespace Telvonex.BodyWornLive
         /// Get BWL events.
         /// </summary>
         /// <param name="debugOutput">Stream to write connector debug output to.</param>
+        /// <exception cref="AddressException">The server address could not be reached.</exception>
+        /// <exception cref="TlsException">The TLS handshake with the server failed.</exception>
+        /// <exception cref="UntrustedCertificateException">The server presented a certificate that is not trusted.</exception>
+        /// <exception cref="AuthenticationException">The server refused the credentials.</exception>
         /// <exception cref="LiveStreamingException">Error received from connector process.</exception>
         public IAsyncEnumerable<LiveEvent> GetEventsAsync(Stream debugOutput = default, CancellationToken cancellationToken = default)
         {
             return GetEventsWithOptionsAsync(new EventsOptions { DebugOutput = debugOutput }, cancellationToken);
         }
 
+        /// <summary>
+        /// Get BWL events, calling the options' callbacks when the events connection is
+        /// established or lost.
+        /// </summary>
+        /// <param name="options">Where connector debug output goes and the connection callbacks.</param>
+        /// <exception cref="AddressException">The server address could not be reached.</exception>
+        /// <exception cref="TlsException">The TLS handshake with the server failed.</exception>
+        /// <exception cref="UntrustedCertificateException">The server presented a certificate that is not trusted.</exception>
+        /// <exception cref="AuthenticationException">The server refused the credentials.</exception>
+        /// <exception cref="LiveStreamingException">Error received from connector process.</exception>
         public async IAsyncEnumerable<LiveEvent> GetEventsWithOptionsAsync(EventsOptions options, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             var debugOutput = options?.DebugOutput;
@@ -629,6 +643,16 @@ namespace Telvonex.BodyWornLive
             }
         }
 
+        /// <summary>
+        /// Connect to the server once and return when it acknowledges the connection.
+        /// </summary>
+        /// <param name="options">OnEventsConnected is called once the connection is acknowledged.</param>
+        /// <param name="debugOutput">Stream to write connector debug output to.</param>
+        /// <exception cref="AddressException">The server address could not be reached.</exception>
+        /// <exception cref="TlsException">The TLS handshake with the server failed.</exception>
+        /// <exception cref="UntrustedCertificateException">The server presented a certificate that is not trusted.</exception>
+        /// <exception cref="AuthenticationException">The server refused the credentials.</exception>
+        /// <exception cref="LiveStreamingException">Error received from connector process.</exception>
         public async Task ProbeConnectionAsync(EventsOptions options, Stream debugOutput = default, CancellationToken cancellationToken = default)
         {
             var connectorExecution = CreateConnectorExecution(cancellationToken);

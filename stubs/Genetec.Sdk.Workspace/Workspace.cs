@@ -4,7 +4,6 @@
  * that 005_EllaRel calls; the host that drives the pages is not part of this stand-in.
  */
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Media;
@@ -15,12 +14,6 @@ namespace Genetec.Sdk.Workspace
 {
 	public class Workspace
 	{
-		public Workspace(IEngine sdk, ApplicationType applicationType)
-		{
-			Sdk = sdk;
-			ApplicationType = applicationType;
-		}
-
 		public IEngine Sdk { get; }
 		public ApplicationType ApplicationType { get; }
 		public WorkspaceServices Services { get; } = new WorkspaceServices();
@@ -28,11 +21,8 @@ namespace Genetec.Sdk.Workspace
 
 	public class WorkspaceServices
 	{
-		private readonly List<object> services = new List<object>();
-
-		public void Register(object service) => services.Add(service);
-
-		public T Get<T>() where T : class => services.Find(s => s is T) as T;
+		/// <summary>The configuration tool registers its services; none is registered here.</summary>
+		public T Get<T>() where T : class => null;
 	}
 }
 

@@ -39,7 +39,6 @@ namespace Genetec.Sdk
 		IRequestManager RequestManager { get; }
 		VideoUnitManager VideoUnitManager { get; }
 		ITransactionManager TransactionManager { get; }
-		ActionManager ActionManager { get; }
 		event EventHandler<EntitiesInvalidatedEventArgs> EntitiesInvalidated;
 		event EventHandler<LoggedOnEventArgs> LoggedOn;
 		event EventHandler<LoggedOffEventArgs> LoggedOff;
@@ -59,10 +58,7 @@ namespace Genetec.Sdk
 
 	public class LoggedOffEventArgs : EventArgs { }
 
-	public class RequestManagerContext
-	{
-		public Guid SourceApplication { get; init; }
-	}
+	public class RequestManagerContext { }
 
 	public interface IRequestManager
 	{
@@ -80,14 +76,12 @@ namespace Genetec.Sdk
 		public Engine()
 		{
 			VideoUnitManager = new VideoUnitManager(this);
-			ActionManager = new ActionManager(this);
 		}
 
 		public IReportManager ReportManager => this;
 		public IRequestManager RequestManager => this;
 		public ITransactionManager TransactionManager => this;
 		public VideoUnitManager VideoUnitManager { get; }
-		public ActionManager ActionManager { get; }
 
 		public event EventHandler<EntitiesInvalidatedEventArgs> EntitiesInvalidated;
 		public event EventHandler<LoggedOnEventArgs> LoggedOn;
@@ -140,10 +134,6 @@ namespace Genetec.Sdk
 		public void RaiseInvalidated(Entity entity, bool isLocalUpdate) =>
 			EntitiesInvalidated?.Invoke(this, new EntitiesInvalidatedEventArgs(
 				new[] { new EntityUpdateInfo(entity.Guid, entity.EntityType) }, isLocalUpdate));
-
-		public void RaiseLoggedOn() => LoggedOn?.Invoke(this, new LoggedOnEventArgs());
-
-		public void RaiseLoggedOff() => LoggedOff?.Invoke(this, new LoggedOffEventArgs());
 
 		ReportQuery IReportManager.CreateReportQuery(ReportType type) => new EntityConfigurationQuery(this);
 

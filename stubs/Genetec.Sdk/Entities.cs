@@ -267,10 +267,6 @@ namespace Genetec.Sdk.Entities.Video
 	public enum ScheduledRecordingMode { Off, ContinuousRecording, OnMotionOrManual, Manual }
 }
 
-namespace Genetec.Sdk.Entities.Collections
-{
-}
-
 namespace Genetec.Sdk.Entities.CustomEvents
 {
 	public class CustomEvent

@@ -109,12 +109,10 @@ namespace Genetec.Sdk.Entities.Video
 		{
 			Product = product;
 			EndPoint = endPoint;
-			UseDefaultCredentials = useDefaultCredentials;
 		}
 
 		public VideoUnitProductInfo Product { get; }
 		public IPEndPoint EndPoint { get; }
-		public bool UseDefaultCredentials { get; }
 		public string UserName { get; set; }
 		public SecureString Password { get; set; }
 		public Dictionary<string, string> SpecialFeatures { get; } = new Dictionary<string, string>();
@@ -191,18 +189,12 @@ namespace Genetec.Sdk.Workflows
 			Task.Run(() => EnrollmentStatusChanged?.Invoke(this, new UnitEnrolledEventArgs(address, port, unit, result)));
 	}
 
-	/// <summary>Raises events and actions on entities.</summary>
+	/// <summary>Raises events and actions on entities; the engine here has none, so nothing is raised.</summary>
 	public class ActionManager
 	{
-		private readonly Engine engine;
-
-		internal ActionManager(Engine engine) => this.engine = engine;
-
-		public List<Events.CustomEventInstance> RaisedEvents { get; } = new List<Events.CustomEventInstance>();
-
 		public object BuildEvent(EventType type, Guid entity) => new Events.CustomEventInstance { EventType = type, Entity = entity };
 
-		public void RaiseEvent(Events.CustomEventInstance instance) => RaisedEvents.Add(instance);
+		public void RaiseEvent(Events.CustomEventInstance instance) { }
 	}
 }
 

@@ -14,7 +14,6 @@ namespace Telvonex.ApplicationTracking
 {
 	public interface ITracker
 	{
-		string Prefix { get; }
 		bool ThrowOnError { get; set; }
 		IDictionary<string, string> GlobalProperties { get; }
 		void TrackEvent(string name);

@@ -3,9 +3,11 @@
 # TLS on a port of this machine with a fresh self-signed certificate (openssl); one user and
 # password. Each connection sends one JSON command line (as the connector stand-in relays it) and
 # gets a status line, then: probe -> the EventsConnection line; events -> that line, the lines of
-# the events file, then the connection stays open; activate -> nothing more; attach -> the media
-# file as MKV bytes, or the frames header and the file cut into video frames.
-import argparse, json, os, socket, ssl, struct, subprocess, sys, tempfile, threading
+# the events file (with --interval seconds between them), then the connection stays open;
+# activate -> nothing more; attach -> the media file as MKV bytes, or the frames header and the file
+# cut into video frames. Activate and attach know a device only when a line of the events file
+# names it (system_id, serial).
+import argparse, json, os, socket, ssl, struct, subprocess, sys, tempfile, threading, time
 
 CONNECTED = json.dumps({"kind": "EventsConnection", "data": {}}) + "\n"
 
@@ -23,6 +25,12 @@ def frames(media):
     return out
 
 
+def known_device(events, params):
+    with open(events, "rb") as f:
+        named = [(json.loads(line).get("data") or {}) for line in f if line.strip()]
+    return any((d.get("system_id"), d.get("serial")) == (params.get("system"), params.get("serial")) for d in named)
+
+
 def serve(conn, args):
     with conn:
         stream = conn.makefile("rb")
@@ -34,7 +42,7 @@ def serve(conn, args):
         if auth.get("username") != args.user or auth.get("password") != args.password:
             conn.sendall(b'{"status": "error", "error_kind": "authentication", "error": "Bad user name or password"}\n')
             return
-        if name == "SelfHostedActivate" and not (params.get("system") and params.get("serial")):
+        if name in ("SelfHostedActivate", "SelfHostedAttach") and not known_device(args.events, params):
             conn.sendall(b'{"status": "error", "error_kind": "device", "error": "Unknown device"}\n')
             return
         conn.sendall(b'{"status": "ok"}\n')
@@ -42,7 +50,10 @@ def serve(conn, args):
             conn.sendall(CONNECTED.encode())
         if name == "SelfHostedEvents":
             with open(args.events, "rb") as f:
-                conn.sendall(f.read())
+                for i, line in enumerate(f):
+                    if i:
+                        time.sleep(args.interval)
+                    conn.sendall(line)
             stream.read()  # stays open until the client goes
         elif name == "SelfHostedAttach":
             with open(args.media, "rb") as f:
@@ -58,6 +69,7 @@ def main():
     parser.add_argument("--password", required=True)
     parser.add_argument("--events", required=True, help="file of event lines (JSON)")
     parser.add_argument("--media", required=True, help="file streamed on attach")
+    parser.add_argument("--interval", type=float, default=0, help="seconds between event lines")
     args = parser.parse_args()
 
     folder = tempfile.mkdtemp(prefix="bws-signaling-")

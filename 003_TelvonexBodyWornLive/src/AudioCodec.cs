@@ -1,0 +1,9 @@
+namespace Telvonex.BodyWornLive
+{
+    public enum AudioCodec
+    {
+        None,
+        Opus,
+        Aac,
+    }
+}

@@ -96,12 +96,14 @@ namespace BackEnd.Tests
 		[Fact]
 		public void UntrustedCertificateIsStoredAsPendingUntilApproved()
 		{
-			role.SpecificConfiguration = Edit(Config(), c => c.CertificatePem = null);
+			// A name mismatch accepted for an earlier certificate does not carry over to the new one.
+			role.SpecificConfiguration = Edit(Config(), c => (c.CertificatePem, c.AcceptedCnMismatch) = (null, true));
 			using (Start())
 			{
 				Until(() => States(Resources.CertificateFetchedApproveToContinueText));
 				var pending = Config();
 				Assert.Null(pending.CertificatePem);
+				Assert.False(pending.AcceptedCnMismatch);
 				Assert.Equal(server.CertificatePem.Trim(), pending.PendingCertificatePem.Trim());
 
 				role.SetSpecificConfigurationFromOutside(Edit(pending, c => (c.CertificatePem, c.PendingCertificatePem) = (c.PendingCertificatePem, null)));
@@ -148,8 +150,10 @@ namespace BackEnd.Tests
 			using (Start())
 			{
 				Until(() => States(Resources.NoContactWithSignalingServerText));
-				role.SetSpecificConfigurationFromOutside(Edit(Config(), c => c.SignalingServerAddress = server.Address));
+				// The new address is a host and port without a scheme; the probe and the events take it as it is.
+				role.SetSpecificConfigurationFromOutside(Edit(Config(), c => c.SignalingServerAddress = new Uri(server.Address).Authority.Replace("127.0.0.1", "localhost")));
 				Until(() => States(Resources.PluginStartedText));
+				Until(() => area.Members.Count > 0);
 			}
 
 			Assert.DoesNotContain(states, s => s.IsError);

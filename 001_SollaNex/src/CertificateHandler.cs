@@ -3,8 +3,8 @@
  * outcome to a CertificateResult. A connected probe gives Ok. A presented certificate is written
  * back into the role as pending, with the trusted certificate cleared, and gives
  * WaitingForApproval. Anything else becomes a retryable or non-retryable error as the prober
- * reports it. Writes read the role's XML, change only the two certificate fields and serialize it
- * back.
+ * reports it. Writes read the role's XML, change only the two certificate fields, clear an earlier
+ * acceptance of a name mismatch (it was given for another certificate) and serialize it back.
  */
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -142,6 +142,7 @@ namespace SollaNex
 
 			config.CertificatePem = certificatePem;
 			config.PendingCertificatePem = pendingCertificatePem;
+			config.AcceptedCnMismatch = false;
 			role.SpecificConfiguration = SerializationHelper.SerializeToString(config);
 
 			Log.Info("Certificate fields persisted to role.");

@@ -102,7 +102,7 @@ namespace SollaNex
 		/// Called from EntitiesInvalidated — skips update if triggered by our own write.
 		/// </summary>
 		/// <returns><c>true</c> if the configuration has changed remotely and a valid configuration was loaded;
-		/// <c>false</c> if triggered by our own write, configuration not present, or configuration unchanged.</returns>
+		/// <c>false</c> if triggered by our own write, configuration not present, incomplete or unchanged.</returns>
 		public bool TryApplyChanges(EntitiesInvalidatedEventArgs e)
 		{
 			if (e.IsLocalUpdate)
@@ -134,8 +134,15 @@ namespace SollaNex
 				}
 
 				// Deserialize and record inside the lock so Config and lastKnownConfigXml always
-				// describe the same XML.
+				// describe the same XML. As in TryLoad, an incomplete configuration is not committed.
 				var newConfig = SerializationHelper.DeserializeFromString<BwLiveConfig>(role.SpecificConfiguration);
+				var validationError = newConfig.GetValidationError();
+				if (validationError != null)
+				{
+					Log.Debug($"PluginConfigurationLoader: configuration present but incomplete: {validationError}");
+					return false;
+				}
+
 				Config = newConfig;
 				lastKnownConfigXml = role.SpecificConfiguration;
 			}

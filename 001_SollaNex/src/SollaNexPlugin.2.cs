@@ -132,6 +132,8 @@ namespace SollaNex
 					}
 
 					Engine.EntitiesInvalidated -= EngineOnEntitiesInvalidated;
+					Engine.RequestManager.RemoveAsyncRequestHandler<RestrictedConfigurationValueChanged, VoidResponse>(
+						OnRestrictedConfigurationValueChangedAsync);
 				}
 			}
 			catch (Exception e)
@@ -278,6 +280,9 @@ namespace SollaNex
 		{
 			Log.Info("Starting BwEventHandler.");
 
+			// A handler still running, such as one started before a certificate fetch, is released
+			// before it is replaced.
+			bwEventHandler?.Dispose();
 			bwEventHandler = new SollaNex.Services.BwEventHandler(
 				Engine,
 				config,

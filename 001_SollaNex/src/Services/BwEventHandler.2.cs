@@ -120,7 +120,7 @@ namespace SollaNex.Services
 
         private static string ExtractHostPort(string url)
         {
-            if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Host.Length > 0)
             {
                 var port = uri.IsDefaultPort ? 443 : uri.Port;
                 return $"{uri.Host}:{port}";

@@ -133,11 +133,12 @@ namespace SollaNex.Services
         /// <summary>
         /// The SDK expects a host:port pair because it opens a TCP connection to it. The configured
         /// signaling server address may be a full URL (the scheme and any path are ignored): the host
-        /// is kept and the port defaults to 443 when it is not specified.
+        /// is kept and the port defaults to 443 when it is not specified. A host:port pair is kept as
+        /// it is.
         /// </summary>
         private static string ExtractHostPort(string url)
         {
-            if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Host.Length > 0)
             {
                 var port = uri.IsDefaultPort ? 443 : uri.Port;
                 return $"{uri.Host}:{port}";

@@ -72,17 +72,18 @@ namespace SollaNex.SignalingServer
         /// <summary>
         /// The SDK expects a host:port pair because it opens a TCP connection to it. The configured
         /// address may be a full URL (scheme/path are ignored): the host is kept and the port defaults
-        /// to 443 when it is not specified.
+        /// to 443 when it is not specified. A host:port pair is kept as it is.
         /// </summary>
         private static string ExtractHostPort(string url)
         {
-            if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Host.Length > 0)
             {
                 var port = uri.IsDefaultPort ? 443 : uri.Port;
                 return $"{uri.Host}:{port}";
             }
 
-            // Strings that do not parse as absolute URIs are passed to the SDK unchanged.
+            // Strings that do not parse as absolute URIs with a host, such as host:port (which
+            // parses with the host as its scheme), are passed to the SDK unchanged.
             return url;
         }
 

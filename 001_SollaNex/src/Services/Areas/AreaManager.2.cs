@@ -34,9 +34,10 @@ namespace SollaNex.Services.Areas
             {
                 if (cachedAreaGuid != Guid.Empty)
                 {
-                    // The cached GUID is re-checked on every call, so a deleted area is looked up
-                    // again by name.
-                    if (engine.GetEntity(cachedAreaGuid) is Area)
+                    // The cached GUID is re-checked on every call, so a deleted area, or a call
+                    // for another area name, looks the area up again by name.
+                    if (engine.GetEntity(cachedAreaGuid) is Area cachedArea
+                        && string.Equals(cachedArea.Name, areaName, StringComparison.OrdinalIgnoreCase))
                         return cachedAreaGuid;                   // cache hit
                     cachedAreaGuid = Guid.Empty;                   // stale - fall through
                 }

@@ -86,10 +86,6 @@ public sealed class VideoUnitConfigurator : IVideoUnitConfigurator
             videoUnit.Name = displayName;
             Log.Debug("[" + displayName + $"] VideoUnit renamed for key '{enrollmentKey}'.");
 
-            // Runs after the rename and before any camera work; the suffix is stripped only when
-            // present, so repeating the call changes nothing.
-            this.RemovePendingSuffix(videoUnit, enrollmentKey, displayName);
-
             foreach (var cameraGuid in videoUnit.Cameras)
             {
                 var camera = this.engine.GetEntity<Camera>(cameraGuid);
@@ -120,6 +116,11 @@ public sealed class VideoUnitConfigurator : IVideoUnitConfigurator
                 await this.settingsVerifier.VerifyAndFixCameraSettingsAsync(cameraGuid, enrollmentKey, displayName);
             }
 
+            // Runs after all camera work; an exception before it leaves the pending suffix, so the
+            // unit is configured again on its next event. The suffix is stripped only when present,
+            // so repeating the call changes nothing.
+            this.RemovePendingSuffix(videoUnit, enrollmentKey, displayName);
+
             // Final description write.
             videoUnit.Description = $"ConfigVersion={ConfigVersion} Configured {DateTime.UtcNow:s}Z";
             Log.Debug("[" + displayName + $"] Updated Final description to force entity invalidation for '{enrollmentKey}'.");
@@ -132,7 +133,7 @@ public sealed class VideoUnitConfigurator : IVideoUnitConfigurator
                 displayName);
 
             // Exceptions are logged and not rethrown, so callers always see a completed task even
-            // when configuration stopped partway.
+            // when configuration stopped partway; such a unit keeps its pending suffix.
             Log.Info("[" + displayName + $"] Configuration complete for '{enrollmentKey}' " +
                      $"({videoUnit.Guid}).");
         }

@@ -43,6 +43,17 @@ namespace BackEnd.Tests
 			var stream = Assert.IsType<StreamActiveEvent>(events[1]);
 			Assert.Equal(("BWC-0001", "s-42"), (stream.Device.Serial, stream.SessionId));
 			Assert.Equal(46.52, Assert.IsType<PositionEvent>(events[2]).Latitude);
+
+			// A consumer that stops early without cancelling is not kept waiting for the connector,
+			// which stays connected.
+			Task early = Task.Run(async () =>
+			{
+				await foreach (LiveEvent e in Pinned().GetEventsAsync())
+				{
+					break;
+				}
+			});
+			Assert.Same(early, await Task.WhenAny(early, Task.Delay(TimeSpan.FromSeconds(10))));
 		}
 
 		[Fact]
@@ -74,6 +85,8 @@ namespace BackEnd.Tests
 
 			IFrames frames = await Pinned().GetFramesAsync(Camera, "s-42", VideoOptions.Original, AudioOptions.None);
 			Assert.Equal((MediaKey.Video, "h264"), (frames.Sources.Single().Key, frames.Sources.Single().Encoding));
+			// The connector has written the frames and exited before they are read.
+			await Task.Delay(TimeSpan.FromSeconds(2));
 			var data = new List<byte>();
 			await foreach (Frame frame in frames.Frames)
 			{

@@ -81,6 +81,8 @@ namespace Telvonex.BodyWornLive
 
             private readonly Task _debugOutputTask;
 
+            private readonly CancellationTokenSource _stop;
+
             public IReadOnlyList<Source> Sources => _sources;
 
             public IAsyncEnumerable<Frame> Frames => GetFramesAsync();
@@ -89,12 +91,18 @@ namespace Telvonex.BodyWornLive
 
             public Task DebugOutputTask => _debugOutputTask;
 
-            public InternalFrameProvider(Source[] sources, Stream stream, Task<int> completion, Task debugOutputTask, CancellationToken cancellationToken)
+            /// <summary>
+            /// Cancelling it stops the connector as a cancellation by the caller does.
+            /// </summary>
+            public CancellationTokenSource Stop => _stop;
+
+            public InternalFrameProvider(Source[] sources, Stream stream, Task<int> completion, Task debugOutputTask, CancellationTokenSource stop, CancellationToken cancellationToken)
             {
                 _sources = sources;
                 _stream = stream;
                 _completion = completion;
                 _debugOutputTask = debugOutputTask;
+                _stop = stop;
                 _cancellationToken = cancellationToken;
             }
 
@@ -104,12 +112,13 @@ namespace Telvonex.BodyWornLive
                 // timestamp in nanoseconds, then a 4-byte big-endian payload length. For example,
                 // a timestamp of 2,000,000 ns becomes 2,000 us.
                 var h = new byte[13];
-                while (!(_cancellationToken.IsCancellationRequested || _completion.IsCompleted))
+                // The connector may have exited with frames still unread in the pipe, so only the
+                // end of the stream ends the sequence.
+                while (!_cancellationToken.IsCancellationRequested)
                 {
-                    // A clean end of stream before any header byte ends the sequence. A header cut
-                    // off partway is not detected here, and the frame is built from whatever bytes
-                    // arrived.
-                    if (await ReadExactlyAsync(_stream, h, _cancellationToken).ConfigureAwait(false) == 0)
+                    // The end of stream before a whole header ends the sequence, so a header cut
+                    // off partway does not become a frame.
+                    if (await ReadExactlyAsync(_stream, h, _cancellationToken).ConfigureAwait(false) < h.Length)
                     {
                         break;
                     }
@@ -129,9 +138,11 @@ namespace Telvonex.BodyWornLive
                     // The payload length comes straight from the connector, so a length up to 4
                     // GiB is allocated as given.
                     var data = new byte[frameSize];
-                    // The byte count returned here is not checked. If the stream ends early, the
-                    // rest of the buffer stays zero-filled.
-                    await ReadExactlyAsync(_stream, data, _cancellationToken).ConfigureAwait(false);
+                    // A payload cut off by the end of the stream is dropped and ends the sequence.
+                    if (await ReadExactlyAsync(_stream, data, _cancellationToken).ConfigureAwait(false) < data.Length)
+                    {
+                        break;
+                    }
                     var frame = new Frame(key, us, data);
                     yield return frame;
                 }
@@ -214,7 +225,8 @@ namespace Telvonex.BodyWornLive
         public async IAsyncEnumerable<LiveEvent> GetEventsWithOptionsAsync(EventsOptions options, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             var debugOutput = options?.DebugOutput;
-            var connectorExecution = CreateConnectorExecution(cancellationToken);
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var connectorExecution = CreateConnectorExecution(stop.Token);
             Task debugOutputTask = null;
             int exitCode;
             try
@@ -270,8 +282,9 @@ namespace Telvonex.BodyWornLive
             finally
             {
                 // This runs even when the consumer stops early or an exception is thrown, and it
-                // waits for the process to exit. Without cancellation, that depends on the
-                // connector exiting on its own.
+                // waits for the process to exit. A connector still running then is stopped as on
+                // cancellation; one that closed its output exits on its own.
+                stop.Cancel();
                 exitCode = await connectorExecution.Completion.ConfigureAwait(false);
                 if (debugOutputTask is not null)
                 {
@@ -325,9 +338,10 @@ namespace Telvonex.BodyWornLive
                 ConnectorExecution connectorExecution = null;
                 Task debugOutputTask = null;
                 var exitCode = -1;
+                using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 try
                 {
-                    connectorExecution = CreateConnectorExecution(cancellationToken);
+                    connectorExecution = CreateConnectorExecution(stop.Token);
                     debugOutputTask = GetDebugOutputTaskOrNull(debugOutput, connectorExecution);
                     SendAttachCommand(connectorExecution, "mkv", device, session, videoOptions, audioOptions);
                     // The caller reads the MKV data from this stream. When the caller moves to the
@@ -339,6 +353,9 @@ namespace Telvonex.BodyWornLive
                 {
                     if (connectorExecution is not null)
                     {
+                        // A consumer that stops early leaves the connector running; it is stopped
+                        // as on cancellation. One that closed its output exits on its own.
+                        stop.Cancel();
                         // An exit code of -1 stays in place when the process was never created,
                         // and it falls into the default case, which stops.
                         exitCode = await connectorExecution.Completion.ConfigureAwait(false);
@@ -425,7 +442,11 @@ namespace Telvonex.BodyWornLive
                 }
                 finally
                 {
+                    // A consumer that stops early leaves the connector running; it is stopped as
+                    // on cancellation. One that closed its output exits on its own.
+                    internalFrameProvider.Stop.Cancel();
                     exitCode = await internalFrameProvider.Completion.ConfigureAwait(false);
+                    internalFrameProvider.Stop.Dispose();
                     if (internalFrameProvider.DebugOutputTask is not null)
                     {
                         try
@@ -469,12 +490,13 @@ namespace Telvonex.BodyWornLive
         private async Task<InternalFrameProvider> GetInternalFrameProviderAsync(Device device, string session, VideoOptions videoOptions,
             AudioOptions audioOptions, System.IO.Stream debugOutput, CancellationToken cancellationToken)
         {
-            var connectorExecution = CreateConnectorExecution(cancellationToken);
+            var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var connectorExecution = CreateConnectorExecution(stop.Token);
             var debugOutputTask = GetDebugOutputTaskOrNull(debugOutput, connectorExecution);
             SendAttachCommand(connectorExecution, "frames", device, session, videoOptions, audioOptions);
             return new InternalFrameProvider(
                 await ReadFramesHeaderAsync(connectorExecution.StdOut, cancellationToken).ConfigureAwait(false),
-                connectorExecution.StdOut, connectorExecution.Completion, debugOutputTask, cancellationToken);
+                connectorExecution.StdOut, connectorExecution.Completion, debugOutputTask, stop, cancellationToken);
         }
 
         private Task GetDebugOutputTaskOrNull(Stream debugOutput, ConnectorExecution connectorExecution)

@@ -202,11 +202,11 @@ namespace SollaNex
 					this.cancellationTokenSource = null;
 				}
 
-				if (this.bwEventHandler != null)
+				BwEventHandler handler = Interlocked.Exchange(ref this.bwEventHandler, null);
+				if (handler != null)
 				{
-					this.bwEventHandler.Stop();
-					this.bwEventHandler.Dispose();
-					this.bwEventHandler = null;
+					handler.Stop();
+					handler.Dispose();
 				}
 
 				// Disposed last, after cancellation has been requested for the waits that use it.
@@ -291,14 +291,15 @@ namespace SollaNex
 			Log.Info("Starting BwEventHandler.");
 
 			// Only one handler may exist, so any earlier one is stopped and disposed before its
-			// replacement is built.
-			if (this.bwEventHandler != null)
+			// replacement is built. The field is taken atomically, as the engine thread may drop
+			// the handler at the same time; each handler is disposed by one thread only.
+			BwEventHandler previous = Interlocked.Exchange(ref this.bwEventHandler, null);
+			if (previous != null)
 			{
 				Log.Error(
 					"StartBwEventHandlerAsync: previous BwEventHandler still running - disposing it.");
-				this.bwEventHandler.Stop();
-				this.bwEventHandler.Dispose();
-				this.bwEventHandler = null;
+				previous.Stop();
+				previous.Dispose();
 			}
 
 			// Evaluates to 0 when the cleaner was never created.
@@ -321,8 +322,7 @@ namespace SollaNex
 				errorMessage =>
 					{
 						this.ModifyPluginState(new PluginStateEntry(PluginStateContext, errorMessage) { IsError = true });
-						this.bwEventHandler?.Dispose();
-						this.bwEventHandler = null;
+						Interlocked.Exchange(ref this.bwEventHandler, null)?.Dispose();
 					},
 				this.ReportSignalingServerStatus);
 
@@ -404,9 +404,9 @@ namespace SollaNex
 				}
 
 				// The running handler is dropped on every applied change, even one that leaves the
-				// configuration incomplete.
-				this.bwEventHandler?.Dispose();
-				this.bwEventHandler = null;
+				// configuration incomplete. It is taken atomically, as the loop may replace it at the
+				// same time.
+				Interlocked.Exchange(ref this.bwEventHandler, null)?.Dispose();
 
 				Log.Debug($"Configuration changed " +
 				                $"Archiver={config.Archiver}, " +

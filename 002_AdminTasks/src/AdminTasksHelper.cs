@@ -73,7 +73,7 @@ namespace AdminTasks
 			try
 			{
 				Log.Debug($"{exe.FullName} {arguments}");
-				Process process = Process.Start(new ProcessStartInfo(exe.FullName, arguments)
+				using Process process = Process.Start(new ProcessStartInfo(exe.FullName, arguments)
 				{
 					WindowStyle = ProcessWindowStyle.Hidden,
 					Verb = "runas"

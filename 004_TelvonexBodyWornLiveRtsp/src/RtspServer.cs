@@ -298,9 +298,12 @@ namespace Telvonex.BodyWornLive.Rtsp
                     _process.Exited -= OnProcessExited;
                     try
                     {
-                        // Kill may throw when the process has already exited; the finally block
-                        // still deletes the CA file and releases the process.
+                        // Kill may throw when the process has already exited; that is caught, and
+                        // the finally block still deletes the CA file and releases the process.
                         _process.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
                     }
                     finally
                     {

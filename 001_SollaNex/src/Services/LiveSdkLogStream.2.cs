@@ -23,6 +23,9 @@ namespace SollaNex.Services
 
         private readonly StringBuilder logBuffer = new StringBuilder();
 
+        // Keeps the first bytes of a UTF-8 character split across two writes for the next write.
+        private readonly Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
+
         public override bool CanRead => false;
         public override bool CanSeek => false;
         public override bool CanWrite => true;
@@ -34,12 +37,13 @@ namespace SollaNex.Services
         }
 
         /// <summary>
-        /// Bytes are decoded chunk by chunk, so a multi-byte UTF-8 character split across two
-        /// writes is decoded as replacement characters.
+        /// Bytes are decoded with one decoder for the whole stream, so a multi-byte UTF-8 character
+        /// split across two writes is decoded whole.
         /// </summary>
         public override void Write(byte[] buffer, int offset, int count)
         {
-            var chunk = Encoding.UTF8.GetString(buffer, offset, count);
+            var chunk = new char[utf8Decoder.GetCharCount(buffer, offset, count)];
+            utf8Decoder.GetChars(buffer, offset, count, chunk, 0);
             logBuffer.Append(chunk);
 
             int idx;

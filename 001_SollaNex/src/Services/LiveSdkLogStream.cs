@@ -24,6 +24,11 @@ namespace SollaNex.Services
         /// </summary>
         private static readonly Regex AnsiEscape = new Regex(@"\x1B\[[0-9;]*[a-zA-Z]", RegexOptions.Compiled);
         private readonly StringBuilder logBuffer = new StringBuilder();
+        /// <summary>
+        /// Keeps the first bytes of a UTF-8 character that a write ends in the middle of, so the
+        /// next write completes it.
+        /// </summary>
+        private readonly Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
 
         public override bool CanRead => false;
         public override bool CanSeek => false;
@@ -37,7 +42,8 @@ namespace SollaNex.Services
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            var chunk = Encoding.UTF8.GetString(buffer, offset, count);
+            var chunk = new char[utf8Decoder.GetCharCount(buffer, offset, count)];
+            utf8Decoder.GetChars(buffer, offset, count, chunk, 0);
             // Text is buffered because a write may end mid-line; the loop logs every complete line
             // and keeps the remainder for the next write or for Flush.
             logBuffer.Append(chunk);

@@ -24,8 +24,11 @@ namespace EllaRel.ConfigPageLive
                 oldViewModel.PropertyChanged -= OnViewModelPropertyChanged;
             }
 
-            // Clear password field when entity changes to avoid stale values
+            // Clear password field when entity changes to avoid stale values; the handler is detached
+            // meanwhile, so the reset does not write an empty password into the new view model.
+            PasswordField.PasswordChanged -= PasswordField_PasswordChanged;
             PasswordField.Password = string.Empty;
+            PasswordField.PasswordChanged += PasswordField_PasswordChanged;
 
             // Subscribe to new view model
             if (e.NewValue is System.ComponentModel.INotifyPropertyChanged newViewModel)

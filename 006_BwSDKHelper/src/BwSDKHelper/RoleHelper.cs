@@ -206,15 +206,15 @@ public static class RoleHelper
                     $"IsOnline={role.IsOnline} " +
                     $"RunningState={role.RunningState}");
 
-                // Only the first RTSP role sharing a server is examined; if it is not running the
-                // answer is false even if a later role on the same server is active.
+                // Every RTSP role sharing a server is examined, so a stopped role does not hide an
+                // active one on the same server.
                 if (sameServer)
                 {
                     if (role.IsOnline && role.RunningState == State.Active)
                         return true;
 
                     Log.Debug($"IsRtspServerRunningOnArchiver: RTSP server on archiver server found but not running.");
-                    return false;
+                    continue;
                 }
             }
 

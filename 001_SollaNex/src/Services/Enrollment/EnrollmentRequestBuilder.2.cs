@@ -58,14 +58,20 @@ public class EnrollmentRequestBuilder
     }
 
     /// <summary>
-    /// Returns null when the address does not parse or when a special feature the product requires
-    /// has no value; callers must check for null.
+    /// Returns null when the product is not registered, the address does not parse or a special
+    /// feature the product requires has no value; callers must check for null.
     /// </summary>
     public AddVideoUnitInfo CreateAddVideoUnitInfo(UnitUser unitUser, string unitStreamUri, string displayName)
     {
         string enrollmentKey = unitUser.EnrollmentKey;
         var product     = engine.VideoUnitManager.FindProductsByManufacturer(ManufacturerName)
                               .FirstOrDefault(x => x.ProductType == ProductTypeName);
+
+        if (product == null)
+        {
+            Log.Debug($"[{displayName}] No {ProductTypeName} product found for manufacturer {ManufacturerName}.");
+            return null;
+        }
 
         if (!TryGetUnitAddress(out var address))
         {

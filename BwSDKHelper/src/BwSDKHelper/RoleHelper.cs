@@ -66,7 +66,7 @@ public static class RoleHelper
     /// </summary>
     public static Role[] FindAllRolesBySubType(IEngine engine, Guid pluginTypeGuid)
     {
-        var list    = new System.Collections.Generic.List<Role>();
+        var list = new List<Role>();
         try
         {
             var query = engine.ReportManager.CreateReportQuery(ReportType.Configuration)

@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Stand-in for the maker's RTSP server process that RtspServer (004) starts (a media server, not
+# Stand-in for the maker's RTSP server process that RtspServer starts (a media server, not
 # rebuilt). Checks the arguments RtspServer passes, prints its debug lines and runs until stopped;
 # it serves no RTSP.
 import argparse, os, signal, sys, time

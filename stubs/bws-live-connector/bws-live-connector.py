@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Stand-in for the maker's connector process that SelfHosted (003) starts. Reads one JSON command
+# Stand-in for the maker's connector process that SelfHosted starts. Reads one JSON command
 # on stdin, connects over TLS to config.addr as config.tls says, sends the command (with
 # config.auth) as one line, reads the server's status line, then relays the server's bytes to
 # stdout. A failed connection is written as an EventsConnection line with error/error_kind, the

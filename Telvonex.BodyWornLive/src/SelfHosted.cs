@@ -111,20 +111,20 @@ namespace Telvonex.BodyWornLive
                 // Each frame header is 13 bytes: one media key byte, an 8-byte big-endian
                 // timestamp in nanoseconds, then a 4-byte big-endian payload length. For example,
                 // a timestamp of 2,000,000 ns becomes 2,000 us.
-                var h = new byte[13];
+                var header = new byte[13];
                 // The connector may have exited with frames still unread in the pipe, so only the
                 // end of the stream ends the sequence.
                 while (!_cancellationToken.IsCancellationRequested)
                 {
                     // The end of stream before a whole header ends the sequence, so a header cut
                     // off partway does not become a frame.
-                    if (await ReadExactlyAsync(_stream, h, _cancellationToken).ConfigureAwait(false) < h.Length)
+                    if (await ReadExactlyAsync(_stream, header, _cancellationToken).ConfigureAwait(false) < header.Length)
                     {
                         break;
                     }
-                    var key = (MediaKey)h[0];
+                    var key = (MediaKey)header[0];
                     var tsBytes = new byte[8];
-                    Array.Copy(h, 1, tsBytes, 0, 8);
+                    Array.Copy(header, 1, tsBytes, 0, 8);
                     // The wire order is big-endian, so the bytes are reversed on little-endian
                     // hosts before BitConverter reads them.
                     if (BitConverter.IsLittleEndian) Array.Reverse(tsBytes);
@@ -132,7 +132,7 @@ namespace Telvonex.BodyWornLive
                     // Integer division drops the sub-microsecond part, so 1,999 ns becomes 1 us.
                     var us = ts / 1000;  // ns to us
                     var frameSizeBytes = new byte[4];
-                    Array.Copy(h, 9, frameSizeBytes, 0, 4);
+                    Array.Copy(header, 9, frameSizeBytes, 0, 4);
                     if (BitConverter.IsLittleEndian) Array.Reverse(frameSizeBytes);
                     var frameSize = BitConverter.ToUInt32(frameSizeBytes, 0);
                     // The payload length comes straight from the connector, so a length up to 4
@@ -578,7 +578,7 @@ namespace Telvonex.BodyWornLive
             VideoOptions videoOptions,
             AudioOptions audioOptions)
         {
-            var command1Params = new Dictionary<string, object>
+            var commandParams = new Dictionary<string, object>
             {
                 ["system"] = device.SystemId,
                 ["serial"] = device.Serial,
@@ -587,42 +587,42 @@ namespace Telvonex.BodyWornLive
                 ["video_rx"] = videoOptions.ToSelfHostedVideoRxMap(),
                 ["audio_rx"] = audioOptions.ToSelfHostedAudioRxMap(),
             };
-            var command1 = new Dictionary<string, object>
+            var command = new Dictionary<string, object>
             {
                 ["command"] = "SelfHostedAttach",
                 ["config"] = _config,
-                ["params"] = command1Params,
+                ["params"] = commandParams,
             };
 
-            SendCommand(connectorExecution.StdInWriter, command1);
+            SendCommand(connectorExecution.StdInWriter, command);
         }
 
         private void SendEventsCommand(ConnectorExecution connectorExecution)
         {
-            var command1 = new Dictionary<string, object>
+            var command = new Dictionary<string, object>
             {
                 ["command"] = "SelfHostedEvents",
                 ["config"] = _config,
             };
 
-            SendCommand(connectorExecution.StdInWriter, command1);
+            SendCommand(connectorExecution.StdInWriter, command);
         }
 
         private void SendActivateCommand(ConnectorExecution connectorExecution, Device device)
         {
-            var command1Params = new Dictionary<string, object>
+            var commandParams = new Dictionary<string, object>
             {
                 ["system"] = device.SystemId,
                 ["serial"] = device.Serial,
             };
-            var command1 = new Dictionary<string, object>
+            var command = new Dictionary<string, object>
             {
                 ["command"] = "SelfHostedActivate",
                 ["config"] = _config,
-                ["params"] = command1Params,
+                ["params"] = commandParams,
             };
 
-            SendCommand(connectorExecution.StdInWriter, command1);
+            SendCommand(connectorExecution.StdInWriter, command);
         }
 
         /// <summary>

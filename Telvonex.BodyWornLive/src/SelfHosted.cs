@@ -143,8 +143,7 @@ namespace Telvonex.BodyWornLive
                     {
                         break;
                     }
-                    var frame = new Frame(key, us, data);
-                    yield return frame;
+                    yield return new Frame(key, us, data);
                 }
             }
         }
@@ -395,7 +394,7 @@ namespace Telvonex.BodyWornLive
         /// </summary>
         /// <exception cref="ArgumentNullException"><paramref name="device"/>, <paramref name="session"/>, <paramref name="videoOptions"/>, <paramref name="audioOptions"/> is <see langword="null"/>.</exception>
         /// <exception cref="LiveStreamingException">Error received from connector process.</exception>
-        public async Task<IFrames> GetFramesAsync(Device device, string session, VideoOptions videoOptions, AudioOptions audioOptions, System.IO.Stream debugOutput = default, CancellationToken cancellationToken = default)
+        public async Task<IFrames> GetFramesAsync(Device device, string session, VideoOptions videoOptions, AudioOptions audioOptions, Stream debugOutput = default, CancellationToken cancellationToken = default)
         {
             if (device == null)
             {
@@ -423,7 +422,7 @@ namespace Telvonex.BodyWornLive
         }
 
         private async IAsyncEnumerable<Frame> GetFramesWithReconnectionAsync(Device device, string session, VideoOptions videoOptions,
-            AudioOptions audioOptions, System.IO.Stream debugOutput, InternalFrameProvider internalFrameProvider,
+            AudioOptions audioOptions, Stream debugOutput, InternalFrameProvider internalFrameProvider,
             [EnumeratorCancellation] CancellationToken cancellationToken)
         {
             var reconnect = true;
@@ -488,7 +487,7 @@ namespace Telvonex.BodyWornLive
         }
 
         private async Task<InternalFrameProvider> GetInternalFrameProviderAsync(Device device, string session, VideoOptions videoOptions,
-            AudioOptions audioOptions, System.IO.Stream debugOutput, CancellationToken cancellationToken)
+            AudioOptions audioOptions, Stream debugOutput, CancellationToken cancellationToken)
         {
             var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var connectorExecution = CreateConnectorExecution(stop.Token);
@@ -748,8 +747,7 @@ namespace Telvonex.BodyWornLive
             // EnableRaisingEvents is required for this event to fire.
             connectorProcess.Exited += (sender, e) =>
             {
-                var exitCode = connectorProcess.ExitCode;
-                completionSource.SetResult(exitCode);
+                completionSource.SetResult(connectorProcess.ExitCode);
             };
 
             // Can't pass cancellationToken to Process.ExitAsync because it requires .Kill() call.

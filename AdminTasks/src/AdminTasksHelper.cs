@@ -15,8 +15,8 @@ namespace AdminTasks
 			{
 				// CodeBase is a URI, so the path is unescaped to turn sequences such as %20 back
 				// into spaces.
-				System.UriBuilder uri = new System.UriBuilder(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
-				var directory = System.IO.Path.GetDirectoryName(System.Uri.UnescapeDataString(uri.Path));
+				UriBuilder uri = new UriBuilder(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
+				var directory = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
 				return new FileInfo(directory + @"\AdminTasks.exe");
 			}
 		}
@@ -99,7 +99,7 @@ namespace AdminTasks
 			{
 				// Error 1223 is raised when the user declines the elevation prompt; that case
 				// returns false instead of throwing.
-				if (exception is Win32Exception && ((Win32Exception)exception).NativeErrorCode == 1223)
+				if (exception is Win32Exception win32Exception && win32Exception.NativeErrorCode == 1223)
 				{
 					Log.Debug("AdminTasks was aborted by user");
 					return false;

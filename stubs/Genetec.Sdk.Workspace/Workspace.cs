@@ -1,7 +1,7 @@
 /*
  * Stand-in for the workspace part of the video-management host SDK: the configuration tool that
  * loads modules and shows configuration pages (a WPF host program, not rebuilt). Only the members
- * that 005_EllaRel calls; the host that drives the pages is not part of this stand-in.
+ * that EllaRel calls; the host that drives the pages is not part of this stand-in.
  */
 using System;
 using System.ComponentModel;

@@ -769,7 +769,7 @@ namespace EllaRel.ConfigPageLive
                         {
                             // Name match ignores case, so an existing "body worn live" area
                             // prevents another from being created.
-                            if (string.Equals(entity.Name, "Body Worn Live", StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(entity.Name, Globals.BodyWornAreaName, StringComparison.OrdinalIgnoreCase))
                             {
                                 Log.Debug("Area 'Body Worn Live' " + $"already exists ({entityGuid.Value}).");
                                 return;
@@ -778,10 +778,10 @@ namespace EllaRel.ConfigPageLive
                     }
                 }
 
-                var newGuid = Workspace.Sdk.CreateEntity("Body Worn Live", EntityType.Area);
-                if (newGuid != null)
+                var newArea = Workspace.Sdk.CreateEntity(Globals.BodyWornAreaName, EntityType.Area);
+                if (newArea != null)
                 {
-                    Log.Info("Created area 'Body Worn Live' " + $"({newGuid.Guid}).");
+                    Log.Info("Created area 'Body Worn Live' " + $"({newArea.Guid}).");
                 }
                 else
                 {

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the video-management host server that loads the 001 role plug-in; the host itself
+ * Stand-in for the video-management host server that loads the SollaNex role plug-in; the host itself
  * is not rebuilt. It fills the in-memory engine with what the plug-in waits for, creates the
  * plug-in role from SollaNexPluginDescriptor, loads and starts SollaNexPlugin as the host does and
  * prints each plug-in state and each entity change. The role's configuration is kept in the XML

@@ -17,6 +17,8 @@ using Genetec.Sdk.Queries;
 
 using Telvonex.LoggerRegistryConfig;
 
+using BwSDKHelper;
+
 namespace SollaNex.Services.Areas
 {
 	/// <summary>
@@ -29,7 +31,7 @@ namespace SollaNex.Services.Areas
 		/// <summary>
 		/// Name of the area the plugin manages.
 		/// </summary>
-		private const string MonitorAreaName = "Body Worn Live";
+		private const string MonitorAreaName = Globals.BodyWornAreaName;
 
 		private readonly IEngine engine;
 		/// <summary>

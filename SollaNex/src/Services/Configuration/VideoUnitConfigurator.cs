@@ -11,6 +11,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Telvonex.LoggerRegistryConfig;
+using BwSDKHelper;
 using SollaNex.Services.Configuration.Streams;
 using SollaNex.Services.Models;
 using Genetec.Sdk;
@@ -73,7 +74,7 @@ namespace SollaNex.Services.Configuration
             string enrollmentKey = unitUser.EnrollmentKey;
             // Example: a WearerName of "Unit7" gives "Unit7_LIVE". That becomes the name of the
             // unit and of every resolved camera, and it prefixes every log line.
-            string trackerContext = $"{displayName}_LIVE";
+            string trackerContext = $"{displayName}{Globals.LiveSuffix}";
 
             // A SemaphoreSlim is used here because the body awaits the verifier, and a lock
             // statement cannot be held across an await. It is not reentrant, so the private
@@ -169,7 +170,7 @@ namespace SollaNex.Services.Configuration
             // and recording stay as they were.
             string enrollmentKey = unitUser.EnrollmentKey;
             string displayName = unitUser.WearerName;
-            string trackerContext = $"{displayName}_LIVE";
+            string trackerContext = $"{displayName}{Globals.LiveSuffix}";
 
             await configureLock.WaitAsync();
             try

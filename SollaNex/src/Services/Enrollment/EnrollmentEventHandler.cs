@@ -15,6 +15,8 @@ using Genetec.Sdk.Workflows;
 
 using Telvonex.LoggerRegistryConfig;
 
+using BwSDKHelper;
+
 using SollaNex.Services.Areas;
 using SollaNex.Services.Configuration;
 
@@ -126,7 +128,7 @@ namespace SollaNex.Services.Enrollment
 
 				// A wearer name "Ann" gives "Ann_LIVE", and a short-form username with no name
 				// gives "_LIVE".
-				string displayName = unitUser.WearerName + "_LIVE";
+				string displayName = unitUser.WearerName + Globals.LiveSuffix;
 				Log.Debug($"[{displayName}] Resolved wearerName for key '{unitUser.EnrollmentKey}'");
 
 				await this.configurator.ConfigureNewUnitAsync(videoUnit, unitUser);

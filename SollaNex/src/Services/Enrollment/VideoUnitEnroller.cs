@@ -102,7 +102,7 @@ namespace SollaNex.Services.Enrollment
             var unitUser = new UnitUser(systemId, wearerId, wearerName);
             // For example, wearerName "Unit7" gives "Unit7_LIVE". That value prefixes every log
             // line and is also the name passed to the add request and to the area move.
-            string displayName = wearerName + "_LIVE";
+            string displayName = wearerName + Globals.LiveSuffix;
             // Both branches use this derived key rather than the raw identifiers, so lookup,
             // logging and the area move all refer to the same value.
             string enrollmentKey = unitUser.EnrollmentKey;

@@ -70,11 +70,11 @@ namespace SollaNex.Services.Configuration
         {
             // unitUser is read before the lock is taken, so a null unitUser throws to the caller
             // without acquiring or releasing configureLock.
-            string displayName = unitUser.WearerName;
+            string wearerName = unitUser.WearerName;
             string enrollmentKey = unitUser.EnrollmentKey;
             // Example: a WearerName of "Unit7" gives "Unit7_LIVE". That becomes the name of the
             // unit and of every resolved camera, and it prefixes every log line.
-            string trackerContext = $"{displayName}{Globals.LiveSuffix}";
+            string trackerContext = $"{wearerName}{Globals.LiveSuffix}";
 
             // A SemaphoreSlim is used here because the body awaits the verifier, and a lock
             // statement cannot be held across an await. It is not reentrant, so the private
@@ -169,8 +169,8 @@ namespace SollaNex.Services.Configuration
             // Uses the same lock and naming scheme as ConfigureNewUnitAsync. Description, streams
             // and recording stay as they were.
             string enrollmentKey = unitUser.EnrollmentKey;
-            string displayName = unitUser.WearerName;
-            string trackerContext = $"{displayName}{Globals.LiveSuffix}";
+            string wearerName = unitUser.WearerName;
+            string trackerContext = $"{wearerName}{Globals.LiveSuffix}";
 
             await configureLock.WaitAsync();
             try

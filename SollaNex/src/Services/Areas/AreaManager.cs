@@ -62,7 +62,7 @@ namespace SollaNex.Services.Areas
 				{
 					// A deleted area, or a Guid that no longer resolves to an Area, clears the
 					// cache so the name search runs again.
-					if (this.engine.GetEntity(this.cachedAreaGuid) is Area cached)
+					if (this.engine.GetEntity(this.cachedAreaGuid) is Area)
 					{
 						return this.cachedAreaGuid;
 					}

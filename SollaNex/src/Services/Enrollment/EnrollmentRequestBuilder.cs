@@ -48,8 +48,6 @@ namespace SollaNex.Services.Enrollment
 		/// </summary>
 		public AddVideoUnitInfo CreateAddVideoUnitInfo(UnitUser unitUser, string unitStreamUri, string displayName)
 		{
-			string enrollmentKeyLog = unitUser.EnrollmentKey;
-
 			// Find RTSP video unit product
 			var product = this.engine.VideoUnitManager
 				.FindProductsByManufacturer(ManufacturerName)
@@ -69,7 +67,7 @@ namespace SollaNex.Services.Enrollment
 
 			// All units share the loopback address, so the port is what tells them apart; the same
 			// key always gives the same port, but two different keys can collide.
-			int unitPort = GenerateUniquePort(enrollmentKeyLog);
+			int unitPort = GenerateUniquePort(unitUser.EnrollmentKey);
 
 			var unitEndPoint = new IPEndPoint(address, unitPort);
 
@@ -87,7 +85,7 @@ namespace SollaNex.Services.Enrollment
 				// through to the check below.
 				if (featureName == StreamUriFeature && !string.IsNullOrEmpty(unitStreamUri))
 				{
-					Log.Debug($"[{displayName}] Add camera with Url {unitStreamUri} enrollmentKey {enrollmentKeyLog} " +
+					Log.Debug($"[{displayName}] Add camera with Url {unitStreamUri} enrollmentKey {unitUser.EnrollmentKey} " +
 						$"port {unitPort}");
 					unitInfo.SpecialFeatures[featureName] = unitStreamUri;
 					continue;
@@ -98,7 +96,7 @@ namespace SollaNex.Services.Enrollment
 				if (!unitInfo.SpecialFeatures.ContainsKey(featureName))
 				{
 					Log.Debug($"[{displayName}] Missing required special feature value for: " +
-						$"{featureName} enrollmentKey {enrollmentKeyLog}");
+						$"{featureName} enrollmentKey {unitUser.EnrollmentKey}");
 					return null;
 				}
 			}

@@ -47,8 +47,7 @@ namespace SollaNex.Services.Lookup
 			{
 				// The first column of each row is taken as the entity Guid, and rows whose value
 				// is not a Guid are skipped.
-				object exchangeGuid = row[0];
-				if (!(exchangeGuid is Guid guid))
+				if (!(row[0] is Guid guid))
 				{
 					continue;
 				}

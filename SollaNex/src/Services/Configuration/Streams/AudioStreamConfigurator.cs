@@ -97,8 +97,7 @@ namespace SollaNex.Services.Configuration.Streams
                 // Boxed as the public StreamConnectionType. If the reflected property has an
                 // incompatible type, SetValue throws ArgumentException and the catch below records
                 // it.
-                object rtspOverTcp = StreamConnectionType.RtspStreamOverTcp;
-                configuredConnectionProperty.SetValue(boStream, rtspOverTcp);
+                configuredConnectionProperty.SetValue(boStream, StreamConnectionType.RtspStreamOverTcp);
                 // The description is changed only after the transport write succeeds.
                 MarkStreamDirty(stream);
                 Log.Debug(

@@ -108,7 +108,7 @@ namespace SollaNex.Services.Configuration
                 {
                     reapplies++;
                     Log.Debug(
-                        $"[{displayName}] EnforceVideoRtsp: local value is not TCP {$"after {stopwatch.ElapsedMilliseconds} ms - re-applying video and audio "}" +
+                        $"[{displayName}] EnforceVideoRtsp: local value is not TCP after {stopwatch.ElapsedMilliseconds} ms - re-applying video and audio " +
                         $"({reapplies}/{MaxReapplies}) for '{enrollmentKey}'.");
                     ReapplyRtspOverTcp(cameraGuid, enrollmentKey, displayName);
                 }
@@ -135,7 +135,7 @@ namespace SollaNex.Services.Configuration
                     if (IsVideoRtspOverTcp(videoStreamGuid))
                     {
                         Log.Debug(
-                            $"[{displayName}] EnforceVideoRtsp: TCP confirmed by invalidation {$"after {stopwatch.ElapsedMilliseconds} ms "}" +
+                            $"[{displayName}] EnforceVideoRtsp: TCP confirmed by invalidation after {stopwatch.ElapsedMilliseconds} ms " +
                             $"({reapplies} re-applies) for '{enrollmentKey}'.");
                         return reapplies;
                     }
@@ -148,13 +148,13 @@ namespace SollaNex.Services.Configuration
                     }
                     reapplies++;
                     Log.Debug(
-                        $"[{displayName}] EnforceVideoRtsp: setting reverted {$"after invalidation at {stopwatch.ElapsedMilliseconds} ms - re-applying "}" +
+                        $"[{displayName}] EnforceVideoRtsp: setting reverted after invalidation at {stopwatch.ElapsedMilliseconds} ms - re-applying " +
                         $"video and audio ({reapplies}/{MaxReapplies}) for '{enrollmentKey}'.");
                     ReapplyRtspOverTcp(cameraGuid, enrollmentKey, displayName);
                 }
 
                 Log.Warn(
-                    $"[{displayName}] EnforceVideoRtsp: not confirmed after {$"{stopwatch.ElapsedMilliseconds} ms ({reapplies} re-applies) "}" +
+                    $"[{displayName}] EnforceVideoRtsp: not confirmed after {stopwatch.ElapsedMilliseconds} ms ({reapplies} re-applies) " +
                     $"for '{enrollmentKey}' - falling back to verify loop.");
                 return reapplies;
             }

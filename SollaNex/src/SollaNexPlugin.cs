@@ -99,7 +99,7 @@ namespace SollaNex
 			{
 				Tracker.Init("BWL", true);
 				Log.Init(new BwLiveLogger(false));
-				BwSDKHelper.AssemblyResolver.Register();
+				AssemblyResolver.Register();
 
 				this.pluginVersion = Assembly.GetExecutingAssembly().GetName().Version;
 				Log.Debug(string.Format("Load BwLive plugin version: {0}", pluginVersion));
@@ -146,8 +146,7 @@ namespace SollaNex
 				string connectorFullPath = Path.Combine(
 					Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
 					ConnectorExeName);
-				this.orphanProcessCleaner = new OrphanProcessCleaner(
-					new [] { connectorFullPath });
+				this.orphanProcessCleaner = new OrphanProcessCleaner(connectorFullPath);
 
 				// Done before any handler exists, so only connectors left from an earlier run are
 				// removed.

@@ -6,6 +6,7 @@
  * reports it. Writes read the role's XML, change only the two certificate fields, clear an earlier
  * acceptance of a name mismatch (it was given for another certificate) and serialize it back.
  */
+using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -26,18 +27,18 @@ namespace SollaNex
 	internal class CertificateHandler
 	{
 		private readonly IEngine engine;
-		private readonly System.Guid pluginGuid;
+		private readonly Guid pluginGuid;
 		private readonly SignalingServer.ISignalingServerProber prober;
 
 		public CertificateHandler(
 			IEngine engine,
-			System.Guid pluginGuid,
+			Guid pluginGuid,
 			SignalingServer.ISignalingServerProber prober)
 		{
-			this.engine     = engine   ?? throw new System.ArgumentNullException(nameof(engine));
+			this.engine     = engine   ?? throw new ArgumentNullException(nameof(engine));
 			// Not validated; an unknown GUID makes GetRole return null and log an error.
 			this.pluginGuid = pluginGuid;
-			this.prober     = prober   ?? throw new System.ArgumentNullException(nameof(prober));
+			this.prober     = prober   ?? throw new ArgumentNullException(nameof(prober));
 		}
 
 		/// <summary>
@@ -80,7 +81,7 @@ namespace SollaNex
 				: SignalingServer.CertificateResult.Error(probeResult.ErrorMessage);
 		}
 
-		private static BwLiveConfig ReadConfig(Genetec.Sdk.Entities.Role role)
+		private static BwLiveConfig ReadConfig(Role role)
 		{
 			// Empty configuration yields null; deserialization exceptions propagate to the caller.
 			if (string.IsNullOrWhiteSpace(role.SpecificConfiguration))
@@ -99,9 +100,9 @@ namespace SollaNex
 			this.PersistCertificateFields(certificatePem: null, pendingCertificatePem: pem);
 		}
 
-		private Genetec.Sdk.Entities.Role GetRole()
+		private Role GetRole()
 		{
-			var role = this.engine.GetEntity(this.pluginGuid) as Genetec.Sdk.Entities.Role;
+			var role = this.engine.GetEntity(this.pluginGuid) as Role;
 			if (role == null)
 			{
 				Log.Error($"CertificateHandler: plugin role {this.pluginGuid} not found.");

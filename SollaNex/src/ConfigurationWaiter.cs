@@ -35,8 +35,8 @@ namespace SollaNex
 			Func<BwLiveConfig> getConfig,
 			Func<bool> tryReloadConfig)
 		{
-			this.getConfig = getConfig ?? throw new System.ArgumentNullException(nameof(getConfig));
-			this.tryReloadConfig = tryReloadConfig ?? throw new System.ArgumentNullException(nameof(tryReloadConfig));
+			this.getConfig = getConfig ?? throw new ArgumentNullException(nameof(getConfig));
+			this.tryReloadConfig = tryReloadConfig ?? throw new ArgumentNullException(nameof(tryReloadConfig));
 		}
 
 		/// <summary>
@@ -51,7 +51,7 @@ namespace SollaNex
 				var config = this.getConfig();
 				// Only the Archiver is tested here; the loader commits only configurations whose
 				// connection settings are complete.
-				return config.Archiver != System.Guid.Empty;
+				return config.Archiver != Guid.Empty;
 			}
 			catch (Exception ex)
 			{

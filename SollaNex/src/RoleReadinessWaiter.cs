@@ -40,8 +40,8 @@ namespace SollaNex
 			IEngine engine,
 			Func<BwLiveConfig> getConfig)
 		{
-			this.engine = engine ?? throw new System.ArgumentNullException(nameof(engine));
-			this.getConfig = getConfig ?? throw new System.ArgumentNullException(nameof(getConfig));
+			this.engine = engine ?? throw new ArgumentNullException(nameof(engine));
+			this.getConfig = getConfig ?? throw new ArgumentNullException(nameof(getConfig));
 		}
 
 		/// <summary>

@@ -184,7 +184,7 @@ namespace SollaNex.Services.Configuration
                 else
                 {
                     // The pause is fixed, with no growth between attempts.
-                    await System.Threading.Tasks.Task.Delay(RetryDelayMs);
+                    await Task.Delay(RetryDelayMs);
                 }
             }
         }

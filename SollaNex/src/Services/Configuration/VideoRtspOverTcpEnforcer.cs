@@ -59,7 +59,7 @@ namespace SollaNex.Services.Configuration
         /// RTSP over TCP, until an invalidation leaves the value TCP or the sweep times out.
         /// </summary>
         /// <param name="cameraGuid">The camera whose video stream is observed.</param>
-        /// <param name="enrollmentKey">The door enrollment key.</param>
+        /// <param name="enrollmentKey">The unit's enrollment key.</param>
         /// <param name="displayName">Tracker context.</param>
         /// <returns>The number of re-applies made.</returns>
         public async Task<int> EnforceAsync(Guid cameraGuid, string enrollmentKey, string displayName)
@@ -180,7 +180,7 @@ namespace SollaNex.Services.Configuration
         /// Re-applies RTSP over TCP to the video stream and the audio stream.
         /// </summary>
         /// <param name="cameraGuid">The camera whose streams are re-saved for the transport requirement.</param>
-        /// <param name="enrollmentKey">The door's enrollment key.</param>
+        /// <param name="enrollmentKey">The unit's enrollment key.</param>
         /// <param name="displayName">Tracker context.</param>
         private void ReapplyRtspOverTcp(Guid cameraGuid, string enrollmentKey, string displayName)
         {

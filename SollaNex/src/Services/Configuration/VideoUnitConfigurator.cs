@@ -47,7 +47,7 @@ namespace SollaNex.Services.Configuration
         /// </summary>
         /// <param name="engine">The Security Desk engine.</param>
         /// <param name="streamConfigurator">Configures the unit's video and audio streams for RTSP-over-TCP.</param>
-        /// <param name="recordingConfigurator">Configures each camera's recording (No Recording mode).</param>
+        /// <param name="recordingConfigurator">Configures each camera's recording (continuous recording with audio).</param>
         /// <param name="settingsVerifier">Verifies and fixes the configured camera settings.</param>
         internal VideoUnitConfigurator(
             IEngine                   engine,

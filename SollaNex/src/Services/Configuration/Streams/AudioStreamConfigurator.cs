@@ -70,7 +70,7 @@ namespace SollaNex.Services.Configuration.Streams
         /// Logs-and-swallows (does not throw) on failure.
         /// </summary>
         /// <param name="stream">The audio stream to configure.</param>
-        /// <param name="enrollmentKey">The door's enrollment key.</param>
+        /// <param name="enrollmentKey">The unit's enrollment key.</param>
         /// <param name="displayName">Tracker context.</param>
         public static void TrySetRtspOverTcp(
             Genetec.Sdk.Entities.Stream stream,
